@@ -45,16 +45,3 @@ public interface IGaldaVanDeviceDiscovery
     Task<IReadOnlyList<DiscoveredDevice>> DiscoverAsync(DeviceDiscoveryOptions options,
         CancellationToken cancellationToken);
 }
-
-public enum GaldaVanPeripheralType
-{
-    /// <summary>
-    /// Unknown is the zero value and therefore the default for any unset peripheral type.
-    /// </summary>
-    Unknown,
-    Shakebelt,
-    Wheel,
-    Pedals,
-    Shifter,
-    Handbrake,
-}

@@ -10,7 +10,7 @@ public interface IEffectProcessor
     /// <summary>
     /// Receives the previous frame alongside the current one, and the time comes from the caller.
     /// </summary>
-    ShakebeltCommand Process(TelemetryFrame currentFrame, TelemetryFrame previousFrame, PresetDefinition preset,
+    ShakebeltCommand? Process(TelemetryFrame currentFrame, TelemetryFrame? previousFrame, PresetDefinition preset,
         DateTimeOffset now);
 
     void Reset();
@@ -18,7 +18,7 @@ public interface IEffectProcessor
 
 public interface IEffectsEngine
 {
-    ShakebeltCommand ProcessFrame(TelemetryFrame frame);
+    ShakebeltCommand? ProcessFrame(TelemetryFrame frame);
 
     void Reset();
 }
@@ -33,4 +33,9 @@ public enum ShakebeltCommandType
     Pulse,
     Stop,
     SafeStop,
+    /// <summary>User-requested stop; stop-like, so safety never clamps it.</summary>
+    EmergencyStop,
+    /// <summary>Liveness check; the device answers PONG.</summary>
+    Ping,
+    ChannelSpeeds,
 }

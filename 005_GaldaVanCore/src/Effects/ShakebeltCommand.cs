@@ -31,6 +31,10 @@ public sealed class ShakebeltCommand
     public static ShakebeltCommand Stop(string source = "system") =>
         new() { Type = ShakebeltCommandType.Stop, SourceEffect = source };
 
+    /// <summary>Convenience factory for the "nothing sent yet" command.</summary>
+    public static ShakebeltCommand IdleCommand() =>
+        new() { Type = ShakebeltCommandType.None, SourceEffect = "idle" };
+
     /// <summary>Convenience factory for a safe-stop command.</summary>
     public static ShakebeltCommand SafeStop(string source = "safety") =>
         new() { Type = ShakebeltCommandType.SafeStop, SourceEffect = source };

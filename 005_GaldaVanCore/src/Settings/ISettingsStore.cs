@@ -7,7 +7,7 @@ public interface ISettingsStore
     /// <summary>
     /// The mutate callback receives settings and returns the replacement to store.
     /// </summary>
-    Task UpdateAsync(Func<AppSettings, AppSettings> mutate, CancellationToken cancellationToken);
+    Task UpdateAsync(Func<AppSettings, AppSettings> mutate, CancellationToken cancellationToken = default);
     AppSettings Current { get; }
     event EventHandler<AppSettings> SettingsChanged;
 }

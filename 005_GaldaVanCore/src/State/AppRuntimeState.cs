@@ -11,7 +11,7 @@ namespace GaldaVan.Core.State;
 /// </summary>
 public sealed record AppRuntimeState
 {
-    public RuntimeStatus Status { get; init; } = RuntimeStatus.Idle;
+    public RuntimeStatus Status { get; init; } = RuntimeStatus.Stopped;
 
     public GameStatus GameStatus { get; init; } = new();
 

@@ -11,7 +11,7 @@ public static class FirmwareMarker
     /// malformed, the result is Malformed and later lines are never read. Both out values stay null
     /// unless the result is Parsed.
     /// </summary>
-    public static FirmwareMarkerParse Parse(string notes, out string product, out FirmwareVersion version)
+    public static FirmwareMarkerParse Parse(string? notes, out string? product, out FirmwareVersion? version)
     {
         product = null;
         version = null;

@@ -143,3 +143,29 @@ public interface IFirmwareFlasher
     Task<FlashResult> FlashAsync(FlashRequest request, IProgress<FlashProgress>? progress,
         CancellationToken cancellationToken);
 }
+
+/// <summary>One serial port a flash could target.</summary>
+public sealed record FlashTargetCandidate
+{
+    public required string PortName { get; init; }
+
+    public string? FriendlyName { get; init; }
+
+    public string? Vid { get; init; }
+
+    public string? Pid { get; init; }
+
+    /// <summary>The port answered the identity protocol as GaldaVan application firmware.</summary>
+    public bool IsGaldaVanApplication { get; init; }
+
+    public GaldaVanPeripheralType PeripheralType { get; init; }
+
+    public string? ProductCode { get; init; }
+
+    public FirmwareVersion? CurrentVersion { get; init; }
+
+    /// <summary>The USB VID belongs to an AVR-class (bootloader-capable) board.</summary>
+    public bool IsAvrClass { get; init; }
+
+    public bool IsBootloader { get; init; }
+}
