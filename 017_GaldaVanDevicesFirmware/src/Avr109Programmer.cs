@@ -67,28 +67,28 @@ public sealed class Avr109Programmer
         CancellationToken cancellationToken)
     {
         if (ReadSoftwareIdentifier() is null)
-            return Avr109ProgramResult.Fail(Core.Devices.Firmware.FlashFailure.HandshakeFailed,
+            return Avr109ProgramResult.Fail(Core.Devices.Firmware.FlashFailure.NoBootloader,
                 "Bootloader did not respond to 'S'.");
 
         var sig = ReadSignature();
         if (sig is null)
-            return Avr109ProgramResult.Fail(Core.Devices.Firmware.FlashFailure.HandshakeFailed,
+            return Avr109ProgramResult.Fail(Core.Devices.Firmware.FlashFailure.NoBootloader,
                 "Bootloader did not return a signature.");
 
         // Identity and size are checked before programming mode is entered, so a wrong chip or an
         // oversized image is never written.
         if (sig.Value != board.ExpectedSignature)
-            return Avr109ProgramResult.Fail(Core.Devices.Firmware.FlashFailure.TargetMismatch,
+            return Avr109ProgramResult.Fail(Core.Devices.Firmware.FlashFailure.WrongMcu,
                 $"Signature 0x{sig.Value:X6} != expected 0x{board.ExpectedSignature:X6}.");
 
         if (appBytes.Count > board.ApplicationBytes)
-            return Avr109ProgramResult.Fail(Core.Devices.Firmware.FlashFailure.Oversize);
+            return Avr109ProgramResult.Fail(Core.Devices.Firmware.FlashFailure.ImageTooLarge);
 
         var page = board.FlashPageBytes;
         var padded = PadToPage(appBytes, page);
 
         if (!EnterProgramming())
-            return Avr109ProgramResult.Fail(Core.Devices.Firmware.FlashFailure.FlashFailed,
+            return Avr109ProgramResult.Fail(Core.Devices.Firmware.FlashFailure.WriteFailed,
                 "Enter-programming ('P') was not acknowledged.");
 
         for (var offset = 0; offset < padded.Length; offset += page)
@@ -102,16 +102,16 @@ public sealed class Avr109Programmer
             // 256 becomes word 128.
             var wordAddress = offset / 2;
             if (!SetAddress(wordAddress))
-                return Avr109ProgramResult.Fail(Core.Devices.Firmware.FlashFailure.FlashFailed,
+                return Avr109ProgramResult.Fail(Core.Devices.Firmware.FlashFailure.WriteFailed,
                     $"Set-address failed at 0x{offset:X4}.");
 
             if (!WriteBlock(padded, offset, page))
-                return Avr109ProgramResult.Fail(Core.Devices.Firmware.FlashFailure.FlashFailed,
+                return Avr109ProgramResult.Fail(Core.Devices.Firmware.FlashFailure.WriteFailed,
                     $"Block write failed at 0x{offset:X4}.");
 
             progress?.Report(new Core.Devices.Firmware.FlashProgress
             {
-                Phase = Core.Devices.Firmware.FlashPhase.Programming,
+                Phase = Core.Devices.Firmware.FlashPhase.Writing,
                 Fraction = (double)(offset + page) / padded.Length,
             });
         }
@@ -127,12 +127,12 @@ public sealed class Avr109Programmer
             // The address is sent again for every page rather than relying on the bootloader to
             // advance it.
             if (!SetAddress(wordAddress))
-                return Avr109ProgramResult.Fail(Core.Devices.Firmware.FlashFailure.ReadBackMismatch,
+                return Avr109ProgramResult.Fail(Core.Devices.Firmware.FlashFailure.VerifyFailed,
                     $"Set-address (verify) failed at 0x{offset:X4}.");
 
             var block = ReadBlock(page);
             if (block is null)
-                return Avr109ProgramResult.Fail(Core.Devices.Firmware.FlashFailure.ReadBackMismatch,
+                return Avr109ProgramResult.Fail(Core.Devices.Firmware.FlashFailure.VerifyFailed,
                     $"Block read failed at 0x{offset:X4}.");
 
             Array.Copy(block, 0, readBack, offset, page);
@@ -156,7 +156,7 @@ public sealed class Avr109Programmer
         var sha = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(trimmedBack)).ToLowerInvariant();
 
         if (!BytesEqual(padded, readBack))
-            return Avr109ProgramResult.Fail(Core.Devices.Firmware.FlashFailure.ReadBackMismatch,
+            return Avr109ProgramResult.Fail(Core.Devices.Firmware.FlashFailure.VerifyFailed,
                 "Read-back did not match the written image.");
 
         return Avr109ProgramResult.Ok(readBack: true, sha);

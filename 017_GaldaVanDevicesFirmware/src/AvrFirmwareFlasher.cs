@@ -61,7 +61,7 @@ public sealed class AvrFirmwareFlasher : IFirmwareFlasher
     {
         try
         {
-            if (mode == FlashMode.Update)
+            if (mode == FlashMode.ReFlash)
             {
                 var options = new DeviceDiscoveryOptions
                 {
@@ -109,8 +109,8 @@ public sealed class AvrFirmwareFlasher : IFirmwareFlasher
     public async Task<FlashPreflight> PreflightAsync(FlashRequest request, CancellationToken cancellationToken)
     {
         var blockers = new List<FlashFailure>();
-        if (request.Image.IsPlaceholder) blockers.Add(FlashFailure.PlaceholderArtifact);
-        if (!request.DeEnergisedConfirmed) blockers.Add(FlashFailure.DeEnergisedNotConfirmed);
+        if (request.Image.IsPlaceholder) blockers.Add(FlashFailure.PlaceholderImage);
+        if (!request.DeEnergisedConfirmed) blockers.Add(FlashFailure.NotConfirmedSafe);
 
         var avrCount = CountAvrClassDevices();
 
@@ -132,16 +132,16 @@ public sealed class AvrFirmwareFlasher : IFirmwareFlasher
             && FindAvrClassPort(request.TargetPortName) != null;
 
         if (avrCount > 1 && !recoveryManual)
-            blockers.Add(FlashFailure.MultipleAvrDevicesPresent);
+            blockers.Add(FlashFailure.MultipleDevices);
 
-        if (request.Mode == FlashMode.Update)
+        if (request.Mode == FlashMode.ReFlash)
         {
             if (target is null || !target.IsGaldaVanApplication)
-                blockers.Add(FlashFailure.NoTargetDevice);
+                blockers.Add(FlashFailure.NoTarget);
         }
         else if (target is null)
         {
-            blockers.Add(FlashFailure.BootloaderNotDetected);
+            blockers.Add(FlashFailure.NoBootloader);
         }
 
         return blockers.Count == 0
@@ -158,7 +158,7 @@ public sealed class AvrFirmwareFlasher : IFirmwareFlasher
     {
         var preflight = await PreflightAsync(request, cancellationToken).ConfigureAwait(false);
         if (!preflight.CanProceed)
-            return FlashResult.Fail(preflight.Blockers.Count > 0 ? preflight.Blockers[0] : FlashFailure.Unexpected);
+            return FlashResult.Fail(preflight.Blockers.Count > 0 ? preflight.Blockers[0] : FlashFailure.Unknown);
 
         // Lowercase hex SHA-256 of the whole image, compared case-insensitively against the
         // declared digest.
@@ -166,7 +166,7 @@ public sealed class AvrFirmwareFlasher : IFirmwareFlasher
         if (!string.Equals(actualDigest, request.Image.Sha256, StringComparison.OrdinalIgnoreCase))
         {
             _logger.LogError("Image digest mismatch: expected {Expected}, got {Actual}", request.Image.Sha256, actualDigest);
-            return FlashResult.Fail(FlashFailure.DigestMismatch, "Firmware image failed its integrity check.");
+            return FlashResult.Fail(FlashFailure.ImageIntegrity, "Firmware image failed its integrity check.");
         }
 
         // Held until the method returns, which covers programming and confirmation. This is why
@@ -182,12 +182,12 @@ public sealed class AvrFirmwareFlasher : IFirmwareFlasher
             var portsBefore = _locator.SnapshotPortNames();
             SerialPortInfo? alreadyBootloader = null;
 
-            if (request.Mode == FlashMode.Update)
+            if (request.Mode == FlashMode.ReFlash)
             {
                 // Update needs the port named in the request; a target that preflight picked
                 // automatically is not used here.
                 if (string.IsNullOrWhiteSpace(request.TargetPortName))
-                    return FlashResult.Fail(FlashFailure.NoTargetDevice);
+                    return FlashResult.Fail(FlashFailure.NoTarget);
 
                 await Task.Run(() => _locator.TouchReset(request.TargetPortName!, board.TouchResetBaud), cancellationToken).ConfigureAwait(false);
             }
@@ -215,13 +215,13 @@ public sealed class AvrFirmwareFlasher : IFirmwareFlasher
                 if (CountAvrClassDevices() > 1)
                 {
                     _logger.LogWarning("Aborting flash: multiple AVR-class devices present at the bootloader-await step; cannot disambiguate the target");
-                    return FlashResult.Fail(FlashFailure.MultipleAvrDevicesPresent, "Multiple Arduino-class devices are connected; the bootloader cannot be identified safely. Unplug the others, or double-tap the belt and pick its exact port.");
+                    return FlashResult.Fail(FlashFailure.MultipleDevices, "Multiple Arduino-class devices are connected; the bootloader cannot be identified safely. Unplug the others, or double-tap the belt and pick its exact port.");
                 }
 
                 progress?.Report(new FlashProgress { Phase = FlashPhase.WaitingForBootloader });
                 var bootloader = await _locator.AwaitNewPortAsync(portsBefore, _bootloaderWindow, null, cancellationToken, AvrClassVendorIds).ConfigureAwait(false);
                 if (bootloader is null)
-                    return FlashResult.Fail(FlashFailure.BootloaderNotDetected, "No bootloader port appeared. Try a double-tap of the RST button.");
+                    return FlashResult.Fail(FlashFailure.NoBootloader, "No bootloader port appeared. Try a double-tap of the RST button.");
                 bootPortName = bootloader.PortName;
             }
 
@@ -256,13 +256,13 @@ public sealed class AvrFirmwareFlasher : IFirmwareFlasher
         catch (Exception ex)
         {
             _logger.LogError(ex, "Unexpected flashing failure");
-            return FlashResult.Fail(FlashFailure.Unexpected, ex.Message);
+            return FlashResult.Fail(FlashFailure.Unknown, ex.Message);
         }
     }
 
     /// <summary>
     /// The port is disposed on every return path. A failed open is reported as
-    /// TargetPortUnavailable rather than thrown.
+    /// PortLost rather than thrown.
     /// </summary>
     private Avr109ProgramResult ProgramOnce(BoardProfile board, string bootPortName, FirmwareImage image, IProgress<FlashProgress>? progress, CancellationToken ct)
     {
@@ -274,7 +274,7 @@ public sealed class AvrFirmwareFlasher : IFirmwareFlasher
         catch (Exception ex)
         {
             _logger.LogError(ex, "Could not open bootloader port {Port}", bootPortName);
-            return Avr109ProgramResult.Fail(FlashFailure.TargetPortUnavailable, "Could not open bootloader port " + bootPortName + ".");
+            return Avr109ProgramResult.Fail(FlashFailure.PortLost, "Could not open bootloader port " + bootPortName + ".");
         }
 
         var programmer = new Avr109Programmer(bootPort, 1500, 3000);
@@ -317,7 +317,7 @@ public sealed class AvrFirmwareFlasher : IFirmwareFlasher
     }
 
     /// <summary>
-    /// An enumeration failure counts as zero devices, so it never adds MultipleAvrDevicesPresent.
+    /// An enumeration failure counts as zero devices, so it never adds MultipleDevices.
     /// </summary>
     private int CountAvrClassDevices()
     {

@@ -118,7 +118,7 @@ public sealed record FlashResult
     /// Success does not imply VersionConfirmed or ReadBackVerified; both are passed in separately
     /// and may be false. Failure keeps its default, None.
     /// </summary>
-    public static FlashResult Ok(FirmwareVersion version, bool versionConfirmed, bool readBack, string finalPort)
+    public static FlashResult Ok(FirmwareVersion? version, bool versionConfirmed, bool readBack, string? finalPort)
         => new()
         {
             Success = true, ConfirmedVersion = version, VersionConfirmed = versionConfirmed,
