@@ -101,7 +101,7 @@ public class Avr109ProgrammerTests
         var image = Image(300);
         var phases = new List<FlashProgress>();
 
-        var result = Program(boot, image, progress: new SyncProgress(phases.Add));
+        var result = Program(boot, image, progress: new InlineProgress(phases.Add));
 
         Assert.True(result.Success, result.Message);
         Assert.True(result.ReadBackVerified);
@@ -159,11 +159,5 @@ public class Avr109ProgrammerTests
 
         Assert.False(result.Success);
         Assert.Equal(FlashFailure.VerifyFailed, result.Failure);
-    }
-
-    /// <summary>Reports on the calling thread, unlike <see cref="Progress{T}"/>.</summary>
-    private sealed class SyncProgress(Action<FlashProgress> report) : IProgress<FlashProgress>
-    {
-        public void Report(FlashProgress value) => report(value);
     }
 }

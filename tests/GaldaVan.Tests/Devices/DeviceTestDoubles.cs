@@ -1,4 +1,5 @@
 using GaldaVan.Core.Devices;
+using GaldaVan.Core.Devices.Firmware;
 using GaldaVan.Core.Settings;
 
 namespace GaldaVan.Tests.Devices;
@@ -32,4 +33,10 @@ internal sealed class MemorySettingsStore : ISettingsStore
 
     public Task UpdateAsync(Func<AppSettings, AppSettings> mutate, CancellationToken cancellationToken = default) =>
         SaveAsync(mutate(Current), cancellationToken);
+}
+
+/// <summary>Reports on the calling thread, unlike <see cref="Progress{T}"/>.</summary>
+internal sealed class InlineProgress(Action<FlashProgress> report) : IProgress<FlashProgress>
+{
+    public void Report(FlashProgress value) => report(value);
 }
