@@ -154,7 +154,7 @@ public sealed class SerialPortAutoResolver
 
             // Only a belt's version is reported. The discovery fallback may return another
             // GaldaVan type whose banner is not a belt banner.
-            if (found.PeripheralType == GaldaVanPeripheralType.ShakebeltActuator)
+            if (found.PeripheralType == GaldaVanPeripheralType.Shakebelt)
                 NotifyFirmware(found.FirmwareVersion);
 
             _logger.LogInformation(
@@ -192,14 +192,14 @@ public sealed class SerialPortAutoResolver
                 OnlyPort = portName,
                 KnownChipsFirst = false,
                 StopAtFirstMatch = true,
-                DesiredType = GaldaVanPeripheralType.ShakebeltActuator
+                DesiredType = GaldaVanPeripheralType.Shakebelt
             }, cancellationToken).ConfigureAwait(false);
 
             // The port must match as well as the type, so an entry for another port never counts
             // as verification.
             return devices.FirstOrDefault(d =>
                 d.IsGaldaVan &&
-                d.PeripheralType == GaldaVanPeripheralType.ShakebeltActuator &&
+                d.PeripheralType == GaldaVanPeripheralType.Shakebelt &&
                 string.Equals(d.PortName, portName, StringComparison.OrdinalIgnoreCase));
         }
         catch (Exception ex)
@@ -282,13 +282,13 @@ public sealed class SerialPortAutoResolver
             ExcludePort = excludePort,
             KnownChipsFirst = true,
             StopAtFirstMatch = true,
-            DesiredType = GaldaVanPeripheralType.ShakebeltActuator
+            DesiredType = GaldaVanPeripheralType.Shakebelt
         };
 
         var devices = await _discovery.DiscoverAsync(options, cancellationToken).ConfigureAwait(false);
         // A belt is preferred over any other GaldaVan device in the results.
         var found = devices.FirstOrDefault(d =>
-            d.IsGaldaVan && d.PeripheralType == GaldaVanPeripheralType.ShakebeltActuator);
+            d.IsGaldaVan && d.PeripheralType == GaldaVanPeripheralType.Shakebelt);
 
         // Accessory or unknown GaldaVan is a better pick than a random USB serial,
         // when no belt was answered; callers that need a belt still check PeripheralType.

@@ -125,7 +125,7 @@ public sealed class BrakeMotorEffect : IEffectProcessor
 
         switch (settings.ReleaseCurve)
         {
-            case BrakeReleaseCurve.ConstantSlope:
+            case BrakeReleaseCurve.Instant:
                 _releasing = false;
                 return target;
 

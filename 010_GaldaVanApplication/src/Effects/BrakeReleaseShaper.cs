@@ -6,7 +6,7 @@ public static class BrakeReleaseShaper
 {
     /// <summary>
     /// Maps release progress 0..1 to eased progress. At p=0.5, EaseIn gives 0.875, EaseOut gives
-    /// 0.125 and EaseInOut gives 0.5. Unknown curves act linear.
+    /// 0.125 and SCurve gives 0.5. Unknown curves act linear.
     /// </summary>
     public static double Ease(BrakeReleaseCurve curve, double p)
     {
@@ -18,7 +18,7 @@ public static class BrakeReleaseShaper
             BrakeReleaseCurve.Linear => p,
             BrakeReleaseCurve.EaseIn => 1d - Cube(1d - p),
             BrakeReleaseCurve.EaseOut => Cube(p),
-            BrakeReleaseCurve.EaseInOut => p * p * p * ((p * ((p * 6d) - 15d)) + 10d),
+            BrakeReleaseCurve.SCurve => p * p * p * ((p * ((p * 6d) - 15d)) + 10d),
             _ => p,
         };
     }

@@ -25,10 +25,10 @@ public static class BrakeReleaseTrace
     /// <summary>
     /// Virtual trace age (ms) after the release edge: 0 = same shape as the pedal trace at edge,
     /// larger = earlier on the felt intensity curve (exponential), or further along the timer
-    /// (step/logistic). Always 0 for <see cref="BrakeReleaseCurve.Immediate"/>.
+    /// (step/logistic). Always 0 for <see cref="BrakeReleaseCurve.Instant"/>.
     /// </summary>
     public static double MarkerMs(BrakeMotorSettings settings) =>
-        settings.ReleaseCurve == BrakeReleaseCurve.Immediate
+        settings.ReleaseCurve == BrakeReleaseCurve.Instant
             ? 0
             : Math.Max(0, (double)settings.ReleaseMs);
 
@@ -47,7 +47,7 @@ public static class BrakeReleaseTrace
 
         switch (settings.ReleaseCurve)
         {
-            case BrakeReleaseCurve.Immediate:
+            case BrakeReleaseCurve.Instant:
                 return tMs <= 0 ? 1.0 : 0;
 
             case BrakeReleaseCurve.Exponential:

@@ -68,7 +68,7 @@ public sealed class EffectsEngine : IEffectsEngine
 
         // While a pulse plays, continuous commands are dropped so they can't cut it short. Another
         // pulse or a stop still goes through.
-        if (winner.Type == ShakebeltCommandType.Continuous && now < _pulseHoldUntil)
+        if (winner.Type == ShakebeltCommandType.SetIntensity && now < _pulseHoldUntil)
             return null;
 
         var safe = SafetyLimiter.Apply(winner, preset);
@@ -138,7 +138,7 @@ public sealed class EffectsEngine : IEffectsEngine
         ShakebeltCommandType.Stop => 100,
         ShakebeltCommandType.SafeStop => 90,
         ShakebeltCommandType.Pulse => 50,
-        ShakebeltCommandType.Continuous => 30,
+        ShakebeltCommandType.SetIntensity => 30,
         _ => 0
     };
 }

@@ -102,7 +102,7 @@ public sealed class AutoUpdateCoordinator : IDisposable, IUpdateInstaller
                 // the next wake-up. While disabled the loop still wakes every 4 h.
                 if (_settings.Current.Updates.Enabled)
                 {
-                    var result = await _updates.CheckForUpdatesAsync(interactive: false, ct).ConfigureAwait(false);
+                    var result = await _updates.CheckForUpdatesAsync(manual: false, ct).ConfigureAwait(false);
                     if (result.Availability == UpdateAvailability.Failed)
                     {
                         // Network/origin hiccup: retry sooner with bounded backoff instead of
@@ -115,7 +115,7 @@ public sealed class AutoUpdateCoordinator : IDisposable, IUpdateInstaller
                         // Any check that did not fail resets the backoff, even when no update is
                         // found.
                         backoff = MinBackoff;
-                        if (result.Availability == UpdateAvailability.UpdatesAvailable)
+                        if (result.Availability == UpdateAvailability.UpdateAvailable)
                         {
                             // Silent auto-install, only when enabled and the conditions below hold.
                             await TryAutoInstallAsync(result, ct).ConfigureAwait(false);
@@ -225,7 +225,7 @@ public sealed class AutoUpdateCoordinator : IDisposable, IUpdateInstaller
     public static bool EvaluateAutoInstall(bool autoInstall, UpdateAvailability availability,
         bool includesFirmware, bool gameRunning, bool runtimeBusy, bool flashing) =>
         autoInstall
-        && availability == UpdateAvailability.UpdatesAvailable
+        && availability == UpdateAvailability.UpdateAvailable
         && !includesFirmware
         && !flashing
         && !runtimeBusy

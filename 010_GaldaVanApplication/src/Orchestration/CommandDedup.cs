@@ -15,7 +15,7 @@ internal static class CommandDedup
         if (last.Type != current.Type) return false;
         return current.Type switch
         {
-            ShakebeltCommandType.Intensity =>
+            ShakebeltCommandType.SetIntensity =>
                 RoundPct(last.Intensity) == RoundPct(current.Intensity),
             ShakebeltCommandType.ChannelSpeeds => true,
             _ => false

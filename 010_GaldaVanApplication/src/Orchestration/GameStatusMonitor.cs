@@ -8,7 +8,7 @@ namespace GaldaVan.Application.Orchestration;
 
 /// <summary>
 /// Keeps GameStatus in app state live from a status-only provider while the runtime status is
-/// GaldaVanOff or Connected, and stops otherwise.
+/// Stopped, and stops otherwise.
 /// </summary>
 public sealed class GameStatusMonitor : IAsyncDisposable
 {
@@ -68,7 +68,7 @@ public sealed class GameStatusMonitor : IAsyncDisposable
     }
 
     private static bool ShouldRun(RuntimeStatus status) =>
-        status is RuntimeStatus.GaldaVanOff or RuntimeStatus.Connected;
+        status is RuntimeStatus.Stopped;
 
     private void OnStateChanged(object? sender, AppRuntimeState state) => Evaluate(state.Status);
 
@@ -162,7 +162,7 @@ public sealed class GameStatusMonitor : IAsyncDisposable
                 // change. Republishing needs a frame: with the 1 s default, an unchanged status
                 // goes out on the first frame at least 1000 ms after the last publish.
                 if (lastPublished is null
-                    || lastPublished.Value with { LastFrameAt = null } != status with { LastFrameAt = null }
+                    || lastPublished with { LastFrameAt = null } != status with { LastFrameAt = null }
                     || now - lastPublishTick >= _refreshIntervalMs)
                 {
                     lastPublished = status;

@@ -56,7 +56,7 @@ internal sealed class TelemetryWatchdog
         _motorPotentiallyEngaged = command.Type switch
         {
             ShakebeltCommandType.SafeStop => false,
-            ShakebeltCommandType.Disable => false,
+            ShakebeltCommandType.Stop => false,
             ShakebeltCommandType.SetIntensity => CommandDedup.RoundPct(command.Intensity) > 0,
             ShakebeltCommandType.Pulse => true,
             _ => _motorPotentiallyEngaged,

@@ -9,7 +9,7 @@ public interface IActivePresetService
     /// <summary>Load saved active preset from settings (or create defaults).</summary>
     Task LoadAsync(CancellationToken cancellationToken);
 
-    Task SetActiveAsync(string presetId, CancellationToken cancellationToken);
+    Task SetActiveAsync(string presetId, CancellationToken cancellationToken = default);
 
     /// <summary>
     /// The argument is nullable, like Current, so handlers must cope with no active preset.
