@@ -35,7 +35,7 @@ public sealed class FeedbackRuntimeService
     /// <summary>One write to the device at a time, from the frame loop or a one-off command.</summary>
     private readonly SemaphoreSlim _sendLock = new(1, 1);
 
-    private Session? _session;
+    private volatile Session? _session;
     private volatile ShakebeltCommand? _lastSent;
 
     public FeedbackRuntimeService(
