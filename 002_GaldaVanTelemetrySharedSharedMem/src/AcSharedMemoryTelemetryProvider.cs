@@ -119,7 +119,7 @@ public sealed class AcSharedMemoryTelemetryProvider : ITelemetryProvider, IDispo
                         _options.GameId,
                         gameRunning: false,
                         sessionActive: false,
-                        waitReason: TelemetryWaitReason.NoGame);
+                        waitReason: TelemetryWaitReason.None);
                     continue;
                 }
 
@@ -134,8 +134,8 @@ public sealed class AcSharedMemoryTelemetryProvider : ITelemetryProvider, IDispo
                         gameRunning: decision.ProcessRunning,
                         sessionActive: false,
                         waitReason: decision.ProcessRunning
-                            ? TelemetryWaitReason.WaitingForSharedMemory
-                            : TelemetryWaitReason.NoGame);
+                            ? TelemetryWaitReason.SharedMemoryUnavailable
+                            : TelemetryWaitReason.None);
                     continue;
                 }
 

@@ -80,6 +80,12 @@ public sealed class MadnessSharedMemoryReader : IDisposable
 			Detach();
 			return false;
 		}
+		catch (PlatformNotSupportedException)
+		{
+			// Named maps exist only on Windows; elsewhere the game is never attachable.
+			Detach();
+			return false;
+		}
 	}
 
 	public bool TryRead(out MadnessSample sample)

@@ -118,8 +118,8 @@ public sealed class MadnessTelemetryProvider : ITelemetryProvider, IDisposable
 				if (!_reader.TryAttach())
 				{
 					LogThrottled(ref _lastNoMemoryWarnAt, $"{DisplayName} is running but shared memory is not available — set Options > System > Shared Memory = \"Project CARS 2\"");
-					// SharedMemoryMissing is reported only when the game process is actually seen.
-					yield return EmptyFrame(gameRunning: gate.ProcessRunning, sessionActive: false, waitReason: gate.ProcessRunning ? TelemetryWaitReason.SharedMemoryMissing : TelemetryWaitReason.None);
+					// SharedMemoryUnavailable is reported only when the game process is actually seen.
+					yield return EmptyFrame(gameRunning: gate.ProcessRunning, sessionActive: false, waitReason: gate.ProcessRunning ? TelemetryWaitReason.SharedMemoryUnavailable : TelemetryWaitReason.None);
 					continue;
 				}
 

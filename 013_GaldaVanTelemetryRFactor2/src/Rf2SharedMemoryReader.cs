@@ -164,6 +164,12 @@ public sealed class Rf2SharedMemoryReader : IDisposable
             Detach();
             return false;
         }
+        catch (PlatformNotSupportedException)
+        {
+            // Named maps exist only on Windows; elsewhere the game is never attachable.
+            Detach();
+            return false;
+        }
     }
 
     /// <summary>

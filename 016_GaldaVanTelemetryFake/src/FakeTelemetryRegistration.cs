@@ -16,7 +16,7 @@ internal sealed class FakeTelemetryDescriptor : ITelemetryProviderDescriptor
 
     public string GameId => FakeTelemetryProvider.Id;
     public string DisplayNameKey => "telemetry.game.fake";
-    public TelemetryTransport Transport => TelemetryTransport.None;
+    public TelemetryTransport Transport => TelemetryTransport.Synthetic;
     public bool NeedsUdpConfig => false;
 
     /// <summary>

@@ -82,6 +82,12 @@ public sealed class IRacingSharedMemoryReader : IDisposable
             Detach();
             return false;
         }
+        catch (PlatformNotSupportedException)
+        {
+            // Named maps exist only on Windows; elsewhere the game is never attachable.
+            Detach();
+            return false;
+        }
     }
 
     public bool TryRead(out IRacingSample sample)

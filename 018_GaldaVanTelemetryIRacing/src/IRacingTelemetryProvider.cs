@@ -99,7 +99,7 @@ public sealed class IRacingTelemetryProvider : ITelemetryProvider
                 {
                     LogThrottled(ref _lastNoMemoryWarnAt, "iRacing is running but telemetry memory is not available — ensure irsdkEnableMem=1 in app.ini");
                     yield return EmptyFrame(attachDecision.ProcessRunning, false,
-                        attachDecision.ProcessRunning ? TelemetryWaitReason.WaitingForGameMemory : TelemetryWaitReason.None);
+                        attachDecision.ProcessRunning ? TelemetryWaitReason.SharedMemoryUnavailable : TelemetryWaitReason.None);
                     continue;
                 }
 
