@@ -5,7 +5,7 @@ public interface ILocalizationService
     string CurrentCulture { get; }
     string this[string key] { get; }
     string Get(string key);
-    Task LoadAsync(string culture, CancellationToken cancellationToken);
+    Task LoadAsync(string culture, CancellationToken cancellationToken = default);
     event EventHandler? CultureChanged;
 }
 

@@ -10,7 +10,7 @@ namespace GaldaVan.Infrastructure.Updates;
 /// <summary>
 /// Production <see cref="IUpdateService"/>: Velopack delta application plus a
 /// firmware cross-check against the backend catalog. Every user-facing failure mode maps to
-/// <see cref="UpdateAvailability.Error"/> so this never throws into the UI.
+/// <see cref="UpdateAvailability.Failed"/> so this never throws into the UI.
 /// </summary>
 public sealed class VelopackUpdateService : IUpdateService
 {
@@ -64,7 +64,7 @@ public sealed class VelopackUpdateService : IUpdateService
                 return Publish(new UpdateCheckResult(UpdateAvailability.Disabled, CurrentVersion));
             if (string.IsNullOrWhiteSpace(s.FeedUrl))
                 return Publish(new UpdateCheckResult(
-                    UpdateAvailability.Error, CurrentVersion, null, "No update feed URL is configured."));
+                    UpdateAvailability.Failed, CurrentVersion, null, "No update feed URL is configured."));
 
             // Feed-URL hardening: the feed directory is where every package
             // and RELEASES manifest is fetched from, so a plaintext-http feed to a remote host
@@ -74,7 +74,7 @@ public sealed class VelopackUpdateService : IUpdateService
             if (feedError is not null)
             {
                 _logger.LogError("Refusing update feed {Feed}: {Reason}", s.FeedUrl, feedError);
-                return Publish(new UpdateCheckResult(UpdateAvailability.Error, CurrentVersion, null, feedError));
+                return Publish(new UpdateCheckResult(UpdateAvailability.Failed, CurrentVersion, null, feedError));
             }
 
             UpdateManager mgr;
@@ -82,7 +82,7 @@ public sealed class VelopackUpdateService : IUpdateService
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Failed to create UpdateManager for feed {Feed}", s.FeedUrl);
-                return Publish(new UpdateCheckResult(UpdateAvailability.Error, CurrentVersion, null, ex.Message));
+                return Publish(new UpdateCheckResult(UpdateAvailability.Failed, CurrentVersion, null, ex.Message));
             }
 
             if (!mgr.IsInstalled)
@@ -93,7 +93,7 @@ public sealed class VelopackUpdateService : IUpdateService
                 return Publish(new UpdateCheckResult(UpdateAvailability.NotInstalled, CurrentVersion));
             }
 
-            // Cancellation is rethrown to the caller. Every other failure is published as Error
+            // Cancellation is rethrown to the caller. Every other failure is published as Failed
             // rather than thrown.
             try
             {
@@ -114,7 +114,7 @@ public sealed class VelopackUpdateService : IUpdateService
                 IsUpdateReady = false;
                 var target = info.TargetFullRelease?.Version?.ToString();
                 // EvaluateFirmwareAsync catches everything, so a firmware lookup problem never
-                // turns an available update into an Error.
+                // turns an available update into Failed.
                 var (firmwareBearing, version) = await EvaluateFirmwareAsync(info, cancellationToken).ConfigureAwait(false);
                 return Publish(new UpdateCheckResult(
                     UpdateAvailability.UpdateAvailable, CurrentVersion, target, null, firmwareBearing, version));
@@ -124,12 +124,12 @@ public sealed class VelopackUpdateService : IUpdateService
             {
                 _logger.LogWarning("Update check timed out after {Seconds}s against {Feed}", CheckTimeout.TotalSeconds, s.FeedUrl);
                 return Publish(new UpdateCheckResult(
-                    UpdateAvailability.Error, CurrentVersion, null, "Update check timed out."));
+                    UpdateAvailability.Failed, CurrentVersion, null, "Update check timed out."));
             }
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Update check failed against {Feed}", s.FeedUrl);
-                return Publish(new UpdateCheckResult(UpdateAvailability.Error, CurrentVersion, null, ex.Message));
+                return Publish(new UpdateCheckResult(UpdateAvailability.Failed, CurrentVersion, null, ex.Message));
             }
         }
         finally
@@ -187,7 +187,7 @@ public sealed class VelopackUpdateService : IUpdateService
                 // The previously announced version is kept so the UI can still show it. _pending
                 // is left intact, so a later download can retry.
                 Publish(new UpdateCheckResult(
-                    UpdateAvailability.Error, CurrentVersion, LastResult.AvailableVersion, ex.Message));
+                    UpdateAvailability.Failed, CurrentVersion, LastResult.AvailableVersion, ex.Message));
                 return false;
             }
         }
@@ -221,13 +221,13 @@ public sealed class VelopackUpdateService : IUpdateService
         {
             string? family = null;
             FirmwareVersion? version = null;
-            // Absent and Invalid return early; any other parse result goes on to the catalog
+            // Absent and Malformed return early; any other parse result goes on to the catalog
             // comparison.
             switch (FirmwareMarker.Parse(info.TargetFullRelease?.NotesMarkdown, out family, out version))
             {
                 case FirmwareMarkerParse.Absent:
                     return (false, null);
-                case FirmwareMarkerParse.Invalid:
+                case FirmwareMarkerParse.Malformed:
                     return (true, null);
             }
 
