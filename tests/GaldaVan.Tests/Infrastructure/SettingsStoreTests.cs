@@ -17,7 +17,7 @@ public sealed class SettingsStoreTests : IDisposable
         var store = NewStore();
         await store.LoadAsync(CancellationToken.None);
         var before = store.Current;
-        Core.Settings.AppSettings? raised = null;
+        GaldaVan.Core.Settings.AppSettings? raised = null;
         store.SettingsChanged += (_, s) => raised = s;
 
         await store.UpdateAsync(s =>
