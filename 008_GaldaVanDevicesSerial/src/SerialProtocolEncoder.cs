@@ -17,7 +17,7 @@ public static class SerialProtocolEncoder
                 $"PULSE {Pct(command.Intensity)} {command.DurationMs} {command.RampUpMs} {command.RampDownMs}"),
             ShakebeltCommandType.SetIntensity => FormattableString.Invariant(
                 $"SET_INTENSITY {Pct(command.Intensity)}"),
-            ShakebeltCommandType.Stop or ShakebeltCommandType.EmergencyStop => "STOP",
+            ShakebeltCommandType.Stop => "STOP",
             ShakebeltCommandType.SafeStop => "SAFE_STOP",
             ShakebeltCommandType.Ping => "PING",
             _ => throw new ArgumentOutOfRangeException(nameof(command.Type), command.Type, "Unknown command")

@@ -63,7 +63,7 @@ public class SerialShakebeltDeviceTests
         { new ShakebeltCommand { Type = ShakebeltCommandType.Pulse, Intensity = 0.125, DurationMs = 120, RampUpMs = 10, RampDownMs = 30 }, "PULSE 13 120 10 30" },
         { new ShakebeltCommand { Type = ShakebeltCommandType.SetIntensity, Intensity = 1.7 }, "SET_INTENSITY 100" },
         { ShakebeltCommand.SafeStop(), "SAFE_STOP" },
-        { new ShakebeltCommand { Type = ShakebeltCommandType.EmergencyStop }, "STOP" },
+        { ShakebeltCommand.Stop(), "STOP" },
         { new ShakebeltCommand { Type = ShakebeltCommandType.Ping }, "PING" },
     };
 
