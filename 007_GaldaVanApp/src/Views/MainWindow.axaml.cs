@@ -24,6 +24,33 @@ namespace GaldaVan.App.Views;
 
 public partial class MainWindow : Window
 {
+    public MainWindow()
+    {
+        BuildLayout();
+    }
+
+    /// <summary>
+    /// The title bar has no system caption, so a left press on it drags the window. A second
+    /// press of a double click is left to <see cref="OnTitleBarDoubleTapped"/>.
+    /// </summary>
+    private void OnTitleBarPointerPressed(object? sender, PointerPressedEventArgs e)
+    {
+        if (e.ClickCount < 2 && e.GetCurrentPoint(this).Properties.IsLeftButtonPressed)
+            BeginMoveDrag(e);
+    }
+
+    private void OnTitleBarDoubleTapped(object? sender, TappedEventArgs e) => ToggleMaximized();
+
+    private void OnMinimize(object? sender, RoutedEventArgs e) => WindowState = WindowState.Minimized;
+
+    private void OnMaximize(object? sender, RoutedEventArgs e) => ToggleMaximized();
+
+    /// <summary>Goes through the normal close, so the app's close-to-tray and shutdown handling apply.</summary>
+    private void OnClose(object? sender, RoutedEventArgs e) => Close();
+
+    private void ToggleMaximized() =>
+        WindowState = WindowState == WindowState.Maximized ? WindowState.Normal : WindowState.Maximized;
+
     private void BuildLayout()
     {
         // AssetLoader.Open throws if the asset is missing, which fails window construction.
@@ -33,7 +60,7 @@ public partial class MainWindow : Window
         MinWidth = 960;
         MinHeight = 620;
         BindResource(this, BackgroundProperty, "SurfaceBrush");
-        this.Bind(TitleProperty, new Binding("Strings.AppTitle"));
+        this.Bind(TitleProperty, new Binding("L[app.title]"));
         WindowDecorations = WindowDecorations.BorderOnly;
         ExtendClientAreaToDecorationsHint = true;
         // Must stay equal to the 40 px first row in BuildRoot. The system draws no caption here,
@@ -195,7 +222,7 @@ public partial class MainWindow : Window
 
         var brand = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
         brand.Classes.Add("titlebarBrand");
-        brand.Bind(TextBlock.TextProperty, new Binding("Strings.TitlebarBrand"));
+        brand.Bind(TextBlock.TextProperty, new Binding("L[main.titlebarBrand]"));
         Grid.SetColumn(brand, 0);
         layout.Children.Add(brand);
 
@@ -205,7 +232,7 @@ public partial class MainWindow : Window
         var themeToggle = new Button { VerticalAlignment = VerticalAlignment.Stretch };
         themeToggle.Classes.Add("titlebarToggle");
         themeToggle.Bind(Button.CommandProperty, new Binding("ToggleThemeCommand"));
-        BindToolTipAndName(themeToggle, "Strings.ToggleThemeTooltip");
+        BindToolTipAndName(themeToggle, "L[main.toggleTheme]");
         var themeIcons = new Panel();
         // Both icons share one Panel cell. The sun shape shows while IsDarkTheme is true and the
         // crescent while it is false, so exactly one is visible.
@@ -216,17 +243,17 @@ public partial class MainWindow : Window
 
         var minimizeIcon = ChromeIcon("M0,5 H10");
         minimizeIcon.StrokeLineCap = PenLineCap.Round;
-        controls.Children.Add(WindowControlButton("Strings.Minimize", minimizeIcon, OnMinimize));
+        controls.Children.Add(WindowControlButton("L[main.minimize]", minimizeIcon, OnMinimize));
 
         // Coordinates are offset by half a pixel so a 1 px stroke from 0.5 to 9.5 covers exactly 0
         // to 10 within the 10 by 10 icon.
         var maximizeIcon = ChromeIcon("M0.5,0.5 H9.5 V9.5 H0.5 Z");
         maximizeIcon.Fill = Brushes.Transparent;
-        controls.Children.Add(WindowControlButton("Strings.Maximize", maximizeIcon, OnMaximize));
+        controls.Children.Add(WindowControlButton("L[main.maximize]", maximizeIcon, OnMaximize));
 
         var closeIcon = ChromeIcon("M0,0 L10,10 M10,0 L0,10");
         closeIcon.StrokeLineCap = PenLineCap.Round;
-        var closeButton = WindowControlButton("Strings.Close", closeIcon, OnClose);
+        var closeButton = WindowControlButton("L[main.close]", closeIcon, OnClose);
         closeButton.Classes.Add("windowClose");
         controls.Children.Add(closeButton);
 
@@ -293,14 +320,14 @@ public partial class MainWindow : Window
         DockPanel.SetDock(status, Dock.Bottom);
         BindResource(status, Border.BorderBrushProperty, "BorderSubtleBrush");
         var statusGrid = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
-        var version = MonoText("Strings.VersionLabel", 1.2, "TertiaryTextBrush");
+        var version = MonoText("VersionLabel", 1.2, "TertiaryTextBrush");
         version.VerticalAlignment = VerticalAlignment.Center;
         Grid.SetColumn(version, 0);
         statusGrid.Children.Add(version);
         // Both indicators go to column 1, which ConnectionIndicator sets, and have opposite
         // visibility paths, so one is shown at a time.
-        statusGrid.Children.Add(ConnectionIndicator("IsDeviceConnected", "success", "Strings.DeviceConnected", "SuccessBrightBrush"));
-        statusGrid.Children.Add(ConnectionIndicator("!IsDeviceConnected", "muted", "Strings.DeviceDisconnected", "TertiaryTextBrush"));
+        statusGrid.Children.Add(ConnectionIndicator("IsDeviceConnected", "success", "L[main.deviceConnected]", "SuccessBrightBrush"));
+        statusGrid.Children.Add(ConnectionIndicator("!IsDeviceConnected", "muted", "L[main.deviceDisconnected]", "TertiaryTextBrush"));
         status.Child = statusGrid;
         dock.Children.Add(status);
 
@@ -310,11 +337,11 @@ public partial class MainWindow : Window
         var actionPanel = new Panel();
         // Stop and Start overlap in one Panel cell and swap on IsRunning. CanStart only affects
         // Start.
-        var stop = ActionButton("danger", "StopCommand", "Strings.StopTelemetry", 1.6,
+        var stop = ActionButton("danger", "StopCommand", "L[main.stop]", 1.6,
             "m21.73 18-8-14a2 2 0 0 0-3.48 0l-8 14A2 2 0 0 0 4 21h16a2 2 0 0 0 1.73-3z M12 9v4 M12 17h.01", false);
         stop.Bind(IsVisibleProperty, new Binding("IsRunning"));
         actionPanel.Children.Add(stop);
-        var start = ActionButton("primary", "StartCommand", "Strings.StartTelemetry", 1.9,
+        var start = ActionButton("primary", "StartCommand", "L[main.start]", 1.9,
             "M12 2v10 M18.36 6.64a9 9 0 1 1-12.73 0", true);
         start.Bind(IsVisibleProperty, new Binding("!IsRunning"));
         start.Bind(IsEnabledProperty, new Binding("CanStart"));
@@ -364,7 +391,7 @@ public partial class MainWindow : Window
         var openDevice = new Button { VerticalAlignment = VerticalAlignment.Center, CommandParameter = NavKey.Device };
         openDevice.Classes.Add("primary");
         Grid.SetColumn(openDevice, 2);
-        openDevice.Bind(ContentControl.ContentProperty, new Binding("Strings.OpenDevice"));
+        openDevice.Bind(ContentControl.ContentProperty, new Binding("L[main.openDevice]"));
         openDevice.Bind(Button.CommandProperty, new Binding("NavigateCommand"));
         warningGrid.Children.Add(openDevice);
 

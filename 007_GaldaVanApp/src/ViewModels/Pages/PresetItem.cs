@@ -3,7 +3,6 @@ using System.ComponentModel;
 using Avalonia.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using GaldaVan.Application.Presets;
 using GaldaVan.App.Services;
 using GaldaVan.Core.Presets;
 using GaldaVan.Infrastructure.Localization;

@@ -76,11 +76,16 @@ public sealed partial class PresetsViewModel : ViewModelBase
 
     /// <summary>Whether the list failed to load.</summary>
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(ShowEmptyState))]
     private bool _hasError;
 
     /// <summary>Whether no profiles are present.</summary>
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(ShowEmptyState))]
     private bool _isEmpty;
+
+    /// <summary>Whether the card for the load error or the empty list is shown.</summary>
+    public bool ShowEmptyState => HasError || IsEmpty;
 
     /// <summary>Whether another custom profile can still be added.</summary>
     [ObservableProperty]

@@ -42,7 +42,7 @@ public partial class PresetsView : UserControl
         layout.Children.Add(rail);
 
         // A Panel rather than a StackPanel stacks the summary, rename row and delete confirmation
-        // in the same cell. Which one shows depends only on the item's IsNotRenaming, IsRenaming
+        // in the same cell. Which one shows depends only on the item's IsNormalMode, IsEditing
         // and IsConfirmingDelete flags.
         var body = new Panel();
         Grid.SetColumn(body, 1);
@@ -62,7 +62,7 @@ public partial class PresetsView : UserControl
     private static Control BuildSummary()
     {
         var summary = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
-        summary.Bind(Visual.IsVisibleProperty, ItemBinding("IsNotRenaming"));
+        summary.Bind(Visual.IsVisibleProperty, ItemBinding("IsNormalMode"));
 
         var content = new Grid
         {
@@ -96,11 +96,11 @@ public partial class PresetsView : UserControl
 
         var name = new TextBlock { FontSize = 16, TextTrimming = TextTrimming.CharacterEllipsis };
         name.Classes.Add("h2");
-        name.Bind(TextBlock.TextProperty, ItemBinding("Name"));
+        name.Bind(TextBlock.TextProperty, ItemBinding("DisplayName"));
         header.Children.Add(name);
 
         var builtInText = new TextBlock { FontSize = 9, LetterSpacing = 0.85 };
-        builtInText.Bind(TextBlock.TextProperty, PageBinding("Strings.BuiltInBadge"));
+        builtInText.Bind(TextBlock.TextProperty, PageBinding("L[presets.builtIn]"));
         BindResource(builtInText, TextBlock.FontFamilyProperty, "MonoFontFamily");
         BindResource(builtInText, TextBlock.ForegroundProperty, "TertiaryTextBrush");
         var builtInBadge = new Border
@@ -120,7 +120,7 @@ public partial class PresetsView : UserControl
         activeDot.Classes.Add("statusDot");
         activeDot.Classes.Add("accent");
         var activeText = new TextBlock { FontSize = 9.5, LetterSpacing = 0.95 };
-        activeText.Bind(TextBlock.TextProperty, PageBinding("Strings.ActiveBadge"));
+        activeText.Bind(TextBlock.TextProperty, PageBinding("L[presets.active]"));
         BindResource(activeText, TextBlock.FontFamilyProperty, "MonoFontFamily");
         BindResource(activeText, TextBlock.ForegroundProperty, "AccentBrightBrush");
         var activeContent = new StackPanel
@@ -158,14 +158,14 @@ public partial class PresetsView : UserControl
         limitText.Classes.Add("mono");
         BindResource(limitText, TextBlock.ForegroundProperty, "TertiaryTextBrush");
         var limitLabel = new Run();
-        limitLabel.Bind(Run.TextProperty, PageBinding("Strings.LimitLabel"));
+        limitLabel.Bind(Run.TextProperty, PageBinding("L[presets.limit]"));
         limitText.Inlines!.Add(limitLabel);
         limitText.Inlines.Add(new Run { Text = " " });
         var limitValue = new Run();
-        // The text goes through the converter, but the meter below takes the raw Preset.Limit. A
+        // The text goes through the converter, but the meter below takes the raw Source.MasterIntensity. A
         // change to the converter's scale therefore does not move the meter. The percent sign is
         // appended as its own run.
-        limitValue.Bind(Run.TextProperty, new Binding("Preset.Limit") { Converter = FractionToPercentConverter.Instance });
+        limitValue.Bind(Run.TextProperty, new Binding("Source.MasterIntensity") { Converter = FractionToPercentConverter.Instance });
         limitText.Inlines.Add(limitValue);
         limitText.Inlines.Add(new Run { Text = "%" });
         info.Children.Add(limitText);
@@ -181,7 +181,7 @@ public partial class PresetsView : UserControl
             WellPadding = 4,
             MeterCornerRadius = 5
         };
-        meter.Bind(LedMeter.ValueProperty, ItemBinding("Preset.Limit"));
+        meter.Bind(LedMeter.ValueProperty, ItemBinding("Source.MasterIntensity"));
         Grid.SetColumn(meter, 1);
         content.Children.Add(meter);
 
@@ -193,7 +193,7 @@ public partial class PresetsView : UserControl
         Grid.SetColumn(indicator, 2);
         content.Children.Add(indicator);
 
-        // The active indicator and the inactive ring share one grid cell. IsActive and IsNotActive
+        // The active indicator and the inactive ring share one grid cell. IsActive and CanActivate
         // decide which is drawn, so both flags must stay complementary.
         var activeIndicator = new Grid { Width = 22, Height = 22 };
         activeIndicator.Bind(Visual.IsVisibleProperty, ItemBinding("IsActive"));
@@ -232,7 +232,7 @@ public partial class PresetsView : UserControl
             Fill = new ImmutableSolidColorBrush(TransparentWhite),
             StrokeThickness = 2
         };
-        inactiveRing.Bind(Visual.IsVisibleProperty, ItemBinding("IsNotActive"));
+        inactiveRing.Bind(Visual.IsVisibleProperty, ItemBinding("CanActivate"));
         BindResource(inactiveRing, Shape.StrokeProperty, "LedOffBrush");
         indicator.Children.Add(inactiveRing);
 
@@ -246,28 +246,28 @@ public partial class PresetsView : UserControl
         Grid.SetColumn(actions, 1);
         summary.Children.Add(actions);
 
-        var editButton = CreateCardAction("EditCommand", "Strings.EditTooltip",
+        var editButton = CreateCardAction("EditCommand", "L[presets.edit]",
             "M4 21v-7 M4 10V3 M12 21v-9 M12 8V3 M20 21v-5 M20 12V3 M2 14h4 M10 8h4 M18 15h4");
-        editButton.Bind(Visual.IsVisibleProperty, ItemBinding("IsEditable"));
+        editButton.Bind(Visual.IsVisibleProperty, ItemBinding("IsCustom"));
         actions.Children.Add(editButton);
 
-        var renameButton = CreateCardAction("BeginRenameCommand", "Strings.RenameTooltip",
+        var renameButton = CreateCardAction("BeginRenameCommand", "L[presets.rename]",
             "M12 20h9 M16.5 3.5a2.121 2.121 0 0 1 3 3L7 19l-4 1 1-4Z");
-        renameButton.Bind(Visual.IsVisibleProperty, ItemBinding("IsEditable"));
+        renameButton.Bind(Visual.IsVisibleProperty, ItemBinding("IsCustom"));
         actions.Children.Add(renameButton);
 
-        var duplicateButton = CreateCardAction("DuplicateCommand", "Strings.DuplicateTooltip",
+        var duplicateButton = CreateCardAction("DuplicateCommand", "L[presets.duplicate]",
             "M20 8h-8a2 2 0 0 0-2 2v10a2 2 0 0 0 2 2h8a2 2 0 0 0 2-2V10a2 2 0 0 0-2-2z M4 16a2 2 0 0 1-2-2V4a2 2 0 0 1 2-2h10a2 2 0 0 1 2 2");
         // Duplicate stays visible even on non-editable presets. It is gated by the page's
-        // CanAddPreset instead of an item flag, because it creates a new preset rather than
+        // CanAddProfile instead of an item flag, because it creates a new preset rather than
         // changing this one.
-        duplicateButton.Bind(InputElement.IsEnabledProperty, PageBinding("CanAddPreset"));
+        duplicateButton.Bind(InputElement.IsEnabledProperty, PageBinding("CanAddProfile"));
         actions.Children.Add(duplicateButton);
 
-        var deleteButton = CreateCardAction("RequestDeleteCommand", "Strings.Delete",
+        var deleteButton = CreateCardAction("RequestDeleteCommand", "L[common.delete]",
             "M3 6h18 M19 6v14a2 2 0 0 1-2 2H7a2 2 0 0 1-2-2V6m3 0V4a2 2 0 0 1 2-2h4a2 2 0 0 1 2 2v2 M10 11v6 M14 11v6");
         deleteButton.Classes.Add("cardDanger");
-        deleteButton.Bind(Visual.IsVisibleProperty, ItemBinding("IsEditable"));
+        deleteButton.Bind(Visual.IsVisibleProperty, ItemBinding("IsCustom"));
         actions.Children.Add(deleteButton);
 
         return summary;
@@ -285,7 +285,7 @@ public partial class PresetsView : UserControl
             ColumnDefinitions = new ColumnDefinitions("*,Auto,Auto"),
             ColumnSpacing = 8
         };
-        renameRow.Bind(Visual.IsVisibleProperty, ItemBinding("IsRenaming"));
+        renameRow.Bind(Visual.IsVisibleProperty, ItemBinding("IsEditing"));
 
         var renameBox = new TextBox
         {
@@ -297,10 +297,10 @@ public partial class PresetsView : UserControl
         // Registers the box under the item's name scope so code can find this card's box by name.
         // Each card gets its own scope, so the same name does not collide across cards.
         nameScope.Register("RenameBox", renameBox);
-        // Two-way, so typed text is written back to the item's RenameText before the commit
+        // Two-way, so typed text is written back to the item's EditName before the commit
         // command runs.
-        renameBox.Bind(TextBox.TextProperty, new Binding("RenameText") { Mode = BindingMode.TwoWay });
-        renameBox.Bind(Visual.IsVisibleProperty, ItemBinding("IsRenaming"));
+        renameBox.Bind(TextBox.TextProperty, new Binding("EditName") { Mode = BindingMode.TwoWay });
+        renameBox.Bind(Visual.IsVisibleProperty, ItemBinding("IsEditing"));
         // Listens for both Direct and Bubble routing so the handler also sees key events raised
         // from inside the box's template.
         renameBox.AddHandler(InputElement.KeyDownEvent, OnRenameKeyDown, RoutingStrategies.Direct | RoutingStrategies.Bubble);
@@ -308,11 +308,11 @@ public partial class PresetsView : UserControl
         Grid.SetColumn(renameBox, 0);
         renameRow.Children.Add(renameBox);
 
-        var commitButton = CreateCardAction("CommitRenameCommand", "Strings.Save", "M20 6 9 17l-5-5");
+        var commitButton = CreateCardAction("CommitRenameCommand", "L[common.save]", "M20 6 9 17l-5-5");
         Grid.SetColumn(commitButton, 1);
         renameRow.Children.Add(commitButton);
 
-        var cancelButton = CreateCardAction("CancelRenameCommand", "Strings.Cancel", "M18 6 6 18 M6 6l12 12");
+        var cancelButton = CreateCardAction("CancelRenameCommand", "L[common.cancel]", "M18 6 6 18 M6 6l12 12");
         Grid.SetColumn(cancelButton, 2);
         renameRow.Children.Add(cancelButton);
 
@@ -367,12 +367,12 @@ public partial class PresetsView : UserControl
         };
         BindResource(prompt, TextBlock.ForegroundProperty, "PrimaryTextBrush");
         var promptText = new Run();
-        promptText.Bind(Run.TextProperty, PageBinding("Strings.DeleteConfirmPrompt"));
+        promptText.Bind(Run.TextProperty, PageBinding("L[presets.deleteConfirm]"));
         prompt.Inlines!.Add(promptText);
         prompt.Inlines.Add(" ");
         prompt.Inlines.Add(new Run { Text = " “" });
         var presetName = new Run { FontWeight = FontWeight.SemiBold };
-        presetName.Bind(Run.TextProperty, ItemBinding("Name"));
+        presetName.Bind(Run.TextProperty, ItemBinding("DisplayName"));
         prompt.Inlines.Add(presetName);
         prompt.Inlines.Add(new Run { Text = "”?" });
         Grid.SetColumn(prompt, 1);
@@ -382,7 +382,7 @@ public partial class PresetsView : UserControl
         cancelButton.Classes.Add("ghost");
         cancelButton.Bind(Button.CommandProperty, PageBinding("CancelDeleteCommand"));
         cancelButton.Bind(Button.CommandParameterProperty, new Binding());
-        cancelButton.Bind(ContentControl.ContentProperty, PageBinding("Strings.Cancel"));
+        cancelButton.Bind(ContentControl.ContentProperty, PageBinding("L[common.cancel]"));
         Grid.SetColumn(cancelButton, 2);
         row.Children.Add(cancelButton);
 
@@ -395,7 +395,7 @@ public partial class PresetsView : UserControl
         confirmButton.Classes.Add("danger");
         confirmButton.Bind(Button.CommandProperty, PageBinding("ConfirmDeleteCommand"));
         confirmButton.Bind(Button.CommandParameterProperty, new Binding());
-        confirmButton.Bind(ContentControl.ContentProperty, PageBinding("Strings.Delete"));
+        confirmButton.Bind(ContentControl.ContentProperty, PageBinding("L[common.delete]"));
         Grid.SetColumn(confirmButton, 3);
         row.Children.Add(confirmButton);
 

@@ -12,12 +12,77 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using Avalonia.Styling;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
 using GaldaVan.App.ViewModels.Pages;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace GaldaVan.App.Views.Pages
 {
     public partial class PresetsView : UserControl
     {
+        public PresetsView()
+        {
+            BuildLayout();
+        }
+
+        /// <summary>
+        /// Builds one card in a name scope of its own, so every card can register its own
+        /// "RenameBox" without the names colliding across cards.
+        /// </summary>
+        private Control BuildPresetItem()
+        {
+            var scope = new NameScope();
+            var card = BuildPresetCard(null, scope);
+            NameScope.SetNameScope(card, scope);
+            scope.Complete();
+            return card;
+        }
+
+        /// <summary>Enter commits the rename and Escape cancels it, both for the box's own item.</summary>
+        private void OnRenameKeyDown(object? sender, KeyEventArgs e)
+        {
+            if (sender is not TextBox { DataContext: PresetItem item } || DataContext is not PresetsViewModel page)
+                return;
+
+            if (e.Key == Key.Enter)
+            {
+                page.CommitRenameCommand.Execute(item);
+                e.Handled = true;
+            }
+            else if (e.Key == Key.Escape)
+            {
+                page.CancelRenameCommand.Execute(item);
+                e.Handled = true;
+            }
+        }
+
+        /// <summary>
+        /// Focuses the box, with its text selected, whenever its card enters rename mode, including
+        /// a card that is created already renaming (a new or duplicated profile).
+        /// </summary>
+        private void OnRenameBoxLoaded(object? sender, RoutedEventArgs e)
+        {
+            if (sender is not TextBox box) return;
+            box.PropertyChanged -= OnRenameBoxPropertyChanged;
+            box.PropertyChanged += OnRenameBoxPropertyChanged;
+            if (box.IsVisible) FocusRenameBox(box);
+        }
+
+        private void OnRenameBoxPropertyChanged(object? sender, AvaloniaPropertyChangedEventArgs e)
+        {
+            if (e.Property == Visual.IsVisibleProperty && sender is TextBox { IsVisible: true } box)
+                FocusRenameBox(box);
+        }
+
+        /// <summary>Posted so the box has been laid out and can take focus.</summary>
+        private static void FocusRenameBox(TextBox box) =>
+            Dispatcher.UIThread.Post(() =>
+            {
+                box.Focus();
+                box.SelectAll();
+            }, DispatcherPriority.Loaded);
+
         /// <summary>
         /// Builds the page in code: the style rules first, then the controls. Every binding is a
         /// path resolved by name against the DataContext, so renaming a view-model property breaks
@@ -234,7 +299,7 @@ namespace GaldaVan.App.Views.Pages
 
             var title = new TextBlock();
             title.Classes.Add("pageTitle");
-            title.Bind(TextBlock.TextProperty, new Binding("Title.TitleText"));
+            title.Bind(TextBlock.TextProperty, new Binding("L[presets.title]"));
             titlePanel.Children.Add(title);
 
             var actions = new StackPanel
@@ -254,17 +319,17 @@ namespace GaldaVan.App.Views.Pages
             presetCount.Classes.Add("mono");
             // Bound as a dynamic resource so the colour follows theme switches.
             presetCount.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("TertiaryTextBrush"));
-            presetCount.Bind(TextBlock.TextProperty, new Binding("PresetCount"));
-            presetCount.Bind(ToolTip.TipProperty, new Binding("Title.LibraryTooltip"));
+            presetCount.Bind(TextBlock.TextProperty, new Binding("ProfileCountLabel"));
+            presetCount.Bind(ToolTip.TipProperty, new Binding("L[presets.countTooltip]"));
             actions.Children.Add(presetCount);
 
             var importButton = new Button();
             importButton.Classes.Add("primary");
-            importButton.Bind(Button.CommandProperty, new Binding("ImportPresetsCommand"));
-            // Import is enabled only while CanMutate is true, on top of whatever the command
+            importButton.Bind(Button.CommandProperty, new Binding("AddProfileCommand"));
+            // Add is enabled only while CanAddProfile is true, on top of whatever the command
             // itself allows.
-            importButton.Bind(InputElement.IsEnabledProperty, new Binding("CanMutate"));
-            importButton.Bind(ToolTip.TipProperty, new Binding("Title.ImportTooltip"));
+            importButton.Bind(InputElement.IsEnabledProperty, new Binding("CanAddProfile"));
+            importButton.Bind(ToolTip.TipProperty, new Binding("L[presets.addTooltip]"));
             actions.Children.Add(importButton);
 
             var importContent = new StackPanel
@@ -292,7 +357,7 @@ namespace GaldaVan.App.Views.Pages
             importContent.Children.Add(importIcon);
 
             var importLabel = new TextBlock();
-            importLabel.Bind(TextBlock.TextProperty, new Binding("Title.ImportActionLabel"));
+            importLabel.Bind(TextBlock.TextProperty, new Binding("L[presets.add]"));
             importLabel.VerticalAlignment = VerticalAlignment.Center;
             importContent.Children.Add(importLabel);
 
@@ -300,25 +365,25 @@ namespace GaldaVan.App.Views.Pages
             status.Classes.Add("status");
             // Toggles the "error" class alongside the base "status" class, so a single text block
             // serves both normal and error messages.
-            status.BindClass("error", new Binding("StatusError"), null);
+            status.BindClass("error", new Binding("StatusIsError"), null);
             status.Bind(Visual.IsVisibleProperty, new Binding("HasStatus"));
-            status.Bind(TextBlock.TextProperty, new Binding("Status"));
+            status.Bind(TextBlock.TextProperty, new Binding("StatusMessage"));
             page.Children.Add(status);
 
             var accessCard = new Border();
             accessCard.Classes.Add("card");
-            accessCard.Bind(Visual.IsVisibleProperty, new Binding("HasAccess"));
+            accessCard.Bind(Visual.IsVisibleProperty, new Binding("IsLoading"));
             page.Children.Add(accessCard);
 
             var accessText = new TextBlock();
             accessText.Classes.Add("muted");
-            accessText.Bind(TextBlock.TextProperty, new Binding("Title.AccessText"));
+            accessText.Bind(TextBlock.TextProperty, new Binding("L[presets.loading]"));
             accessText.HorizontalAlignment = HorizontalAlignment.Center;
             accessCard.Child = accessText;
 
             var emptyCard = new Border();
             emptyCard.Classes.Add("card");
-            emptyCard.Bind(Visual.IsVisibleProperty, new Binding("HasPresets"));
+            emptyCard.Bind(Visual.IsVisibleProperty, new Binding("ShowEmptyState"));
             page.Children.Add(emptyCard);
 
             var emptyPanel = new StackPanel { Spacing = 6 };
@@ -328,27 +393,18 @@ namespace GaldaVan.App.Views.Pages
             var presetsError = new TextBlock();
             presetsError.Classes.Add("status");
             presetsError.Classes.Add("error");
-            presetsError.Bind(TextBlock.TextProperty, new Binding("Title.PresetsError"));
+            presetsError.Bind(Visual.IsVisibleProperty, new Binding("HasError"));
+            presetsError.Bind(TextBlock.TextProperty, new Binding("L[presets.loadError]"));
             emptyPanel.Children.Add(presetsError);
 
             var emptyText = new TextBlock { TextWrapping = TextWrapping.Wrap };
             emptyText.Classes.Add("muted");
-            emptyText.Bind(TextBlock.TextProperty, new Binding("Title.EmptyText"));
+            emptyText.Bind(Visual.IsVisibleProperty, new Binding("IsEmpty"));
+            emptyText.Bind(TextBlock.TextProperty, new Binding("L[presets.empty]"));
             emptyPanel.Children.Add(emptyText);
 
-            var filterCard = new Border();
-            filterCard.Classes.Add("card");
-            filterCard.Bind(Visual.IsVisibleProperty, new Binding("HasFilterState"));
-            page.Children.Add(filterCard);
-
-            var noMatches = new TextBlock();
-            noMatches.Classes.Add("muted");
-            noMatches.Bind(TextBlock.TextProperty, new Binding("Title.NoPresetMatchesClear"));
-            noMatches.HorizontalAlignment = HorizontalAlignment.Center;
-            filterCard.Child = noMatches;
-
             var presetList = new ItemsControl();
-            presetList.Bind(ItemsControl.ItemsSourceProperty, new Binding("FilteredPresets"));
+            presetList.Bind(ItemsControl.ItemsSourceProperty, new Binding("Presets"));
             // Spacing between cards is 12, slightly tighter than the page's 14 between sections.
             presetList.ItemsPanel = new FuncTemplate<Panel?>(() => new StackPanel
             {
