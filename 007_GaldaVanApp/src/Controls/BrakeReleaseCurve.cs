@@ -17,7 +17,7 @@ public sealed class BrakeReleaseCurve : CurveField
     /// </summary>
     public static readonly StyledProperty<GaldaVan.Core.Presets.BrakeReleaseCurve> ReleaseCurveProperty =
         AvaloniaProperty.Register<BrakeReleaseCurve, GaldaVan.Core.Presets.BrakeReleaseCurve>(nameof(ReleaseCurve),
-            defaultValue: GaldaVan.Core.Presets.BrakeReleaseCurve.Smooth);
+            defaultValue: GaldaVan.Core.Presets.BrakeReleaseCurve.EaseOut);
 
     public static readonly StyledProperty<int> ReleaseMsProperty =
         AvaloniaProperty.Register<BrakeReleaseCurve, int>(nameof(ReleaseMs), 250);
@@ -102,8 +102,8 @@ public sealed class BrakeReleaseCurve : CurveField
 
     private List<Point> BuildCurve(BrakeMotorSettings settings, double window, Func<double, double> tToX, Func<double, double> valueToY)
     {
-        // SharpDown is drawn as an explicit three-point step instead of being sampled.
-        if (settings.ReleaseCurve == GaldaVan.Core.Presets.BrakeReleaseCurve.SharpDown)
+        // Instant is drawn as an explicit three-point step instead of being sampled.
+        if (settings.ReleaseCurve == GaldaVan.Core.Presets.BrakeReleaseCurve.Instant)
         {
             // A vertical drop at t = 0, then flat at zero.
             return new List<Point>
@@ -154,7 +154,7 @@ public sealed class BrakeReleaseCurve : CurveField
         // Right-aligned, but never starts left of the plot when the label is wider than it.
         if (end != null) context.DrawText(end, new Point(Math.Max(plot.X, plot.Right - end.Width), plot.Bottom + 3.0));
 
-        if (settings.ReleaseCurve == GaldaVan.Core.Presets.BrakeReleaseCurve.AfterMark)
+        if (settings.ReleaseCurve == GaldaVan.Core.Presets.BrakeReleaseCurve.Exponential)
         {
             double markerMs = BrakeReleaseTrace.MarkerMs(settings);
             // Markers at or beyond either window edge are not drawn.

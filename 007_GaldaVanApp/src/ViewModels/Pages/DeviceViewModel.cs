@@ -271,9 +271,9 @@ public override void Dispose()
     private string? ResolveExcludePort()
     {
         var state = _state.Current;
-        // While the runtime is Running, Warning or Error, discovery skips the port it reports, or
+        // While the runtime is Running or Faulted, discovery skips the port it reports, or
         // the configured port if it reports none. In any other status nothing is excluded.
-        if (state.Status is RuntimeStatus.Running or RuntimeStatus.Warning or RuntimeStatus.Error)
+        if (state.Status is RuntimeStatus.Running or RuntimeStatus.Faulted)
         {
             if (string.IsNullOrWhiteSpace(state.DeviceState.PortName))
                 return _settings.Current.Device.Serial.PortName;
@@ -287,7 +287,7 @@ public override void Dispose()
         type switch
         {
             GaldaVanPeripheralType.Shakebelt => _localization.Get("device.peripheral.shakebelt"),
-            GaldaVanPeripheralType.SimWheel => _localization.Get("device.peripheral.wheel"),
+            GaldaVanPeripheralType.Wheel => _localization.Get("device.peripheral.wheel"),
             GaldaVanPeripheralType.Pedals => _localization.Get("device.peripheral.pedals"),
             GaldaVanPeripheralType.Shifter => _localization.Get("device.peripheral.shifter"),
             GaldaVanPeripheralType.Handbrake => _localization.Get("device.peripheral.handbrake"),
@@ -307,12 +307,12 @@ public override void Dispose()
         // Prefers the device's own text, then the app's last command type, then the dash
         // placeholder.
         LastCommandText = s.DeviceState.LastCommand ?? s.LastCommand?.Type.ToString() ?? "—";
-        LastErrorText = s.DeviceState.LastError ?? s.LastError ?? "—";
+        LastErrorText = s.DeviceState.LastError ?? (string.IsNullOrEmpty(s.LastError) ? "—" : s.LastError);
         IsConnected = s.DeviceState.IsConnected;
         // A disconnected device with an app-level error counts as an error only while the runtime
         // is not Stopped. After a stop, the same state shows as muted.
         var error = s.DeviceState.LastError != null
-                    || (!s.DeviceState.IsConnected && s.LastError != null && s.Status != RuntimeStatus.Stopped);
+                    || (!s.DeviceState.IsConnected && !string.IsNullOrEmpty(s.LastError) && s.Status != RuntimeStatus.Stopped);
         IsDeviceError = error;
         // Ok, Error and Muted are mutually exclusive, and exactly one is true. Connected with no
         // device error gives Ok. A device error, or disconnected with an app error while not

@@ -6,6 +6,7 @@ using GaldaVan.Application.Orchestration;
 using GaldaVan.Application.State;
 using GaldaVan.Core.Devices.Firmware;
 using GaldaVan.Core.Settings;
+using GaldaVan.Core.State;
 using GaldaVan.Infrastructure.Localization;
 
 namespace GaldaVan.App.ViewModels.Pages;
@@ -177,7 +178,7 @@ public sealed partial class FirmwareViewModel : ViewModelBase
             else if (allowScan)
             {
                 var candidates = await _flasher
-                    .EnumerateCandidatesAsync(FlashMode.Update, _disposeCts.Token)
+                    .EnumerateCandidatesAsync(FlashMode.ReFlash, _disposeCts.Token)
                     .ConfigureAwait(true);
 
                 // Only the first candidate flagged as the application is used, and any others are
@@ -259,7 +260,7 @@ public sealed partial class FirmwareViewModel : ViewModelBase
     private void CloseRecover() => ShowRecover = false;
 
     [RelayCommand]
-    private Task UpdateAsync() => RunFlashAsync(FlashMode.Update);
+    private Task UpdateAsync() => RunFlashAsync(FlashMode.ReFlash);
 
     [RelayCommand]
     private Task RecoverAsync() => RunFlashAsync(FlashMode.Recover);
@@ -307,7 +308,7 @@ public sealed partial class FirmwareViewModel : ViewModelBase
         }
         // Check the same conditions the buttons bind to, so a command invoked without the UI still
         // needs the device, a real image and the confirmation.
-        if (mode == FlashMode.Update && !CanUpdate)
+        if (mode == FlashMode.ReFlash && !CanUpdate)
         {
             return;
         }
@@ -319,7 +320,7 @@ public sealed partial class FirmwareViewModel : ViewModelBase
 
         // The recovery image is looked up when the button is pressed, using the channel setting at
         // that moment.
-        var image = mode == FlashMode.Update ? TargetImage : RecoveryImage;
+        var image = mode == FlashMode.ReFlash ? TargetImage : RecoveryImage;
         if (image is null)
         {
             SetError(_localization.Get("firmware.noImage"));
@@ -342,9 +343,9 @@ public sealed partial class FirmwareViewModel : ViewModelBase
             {
                 Mode = mode,
                 Image = image,
-                TargetPortName = mode == FlashMode.Update ? ResolveTargetPort() : SelectedRecoverPort?.PortName,
+                TargetPortName = mode == FlashMode.ReFlash ? ResolveTargetPort() : SelectedRecoverPort?.PortName,
                 IsolationConfirmed = true,
-                DeEnergisedConfirmed = mode == FlashMode.Update ? DeEnergisedConfirmed : RecoverDeEnergisedConfirmed,
+                DeEnergisedConfirmed = mode == FlashMode.ReFlash ? DeEnergisedConfirmed : RecoverDeEnergisedConfirmed,
             };
 
             var progress = new Progress<FlashProgress>(OnFlashProgress);
@@ -509,7 +510,7 @@ public sealed partial class FirmwareViewModel : ViewModelBase
             latest?.Version,
             _catalog.ConfirmedOnline,
             _catalog.LastCheckedUtc,
-            isPlaceholder: false);
+            userPinnedOlder: false);
 
         // Unknown is flagged as a warning as well as UpdateAvailable, so an unverified state
         // doesn't look settled.
@@ -566,30 +567,30 @@ public sealed partial class FirmwareViewModel : ViewModelBase
     private string PhaseText(FlashPhase phase) => phase switch
     {
         FlashPhase.Preparing => _localization.Get("firmware.phase.preparing"),
-        FlashPhase.WaitingForDevice => _localization.Get("firmware.phase.waiting"),
+        FlashPhase.WaitingForBootloader => _localization.Get("firmware.phase.waiting"),
         FlashPhase.Writing => _localization.Get("firmware.phase.writing"),
         FlashPhase.Verifying => _localization.Get("firmware.phase.verifying"),
         FlashPhase.Rebooting => _localization.Get("firmware.phase.rebooting"),
         FlashPhase.Confirming => _localization.Get("firmware.phase.confirming"),
-        FlashPhase.Complete => _localization.Get("firmware.phase.done"),
+        FlashPhase.Done => _localization.Get("firmware.phase.done"),
         _ => _localization.Get("firmware.phase.failed"),
     };
 
     private string FailureText(FlashFailure failure) => failure switch
     {
-        FlashFailure.Placeholder => _localization.Get("firmware.fail.placeholder"),
-        FlashFailure.IntegrityCheckFailed => _localization.Get("firmware.fail.integrity"),
-        FlashFailure.DeviceNotSafe => _localization.Get("firmware.fail.notSafe"),
+        FlashFailure.PlaceholderImage => _localization.Get("firmware.fail.placeholder"),
+        FlashFailure.ImageIntegrity => _localization.Get("firmware.fail.integrity"),
+        FlashFailure.NotConfirmedSafe => _localization.Get("firmware.fail.notSafe"),
         FlashFailure.IsolationNotConfirmed => _localization.Get("firmware.fail.isolation"),
-        FlashFailure.MultipleTargets => _localization.Get("firmware.fail.multiple"),
+        FlashFailure.MultipleDevices => _localization.Get("firmware.fail.multiple"),
         FlashFailure.NoTarget => _localization.Get("firmware.fail.noTarget"),
-        FlashFailure.BootloaderUnavailable => _localization.Get("firmware.fail.noBootloader"),
+        FlashFailure.NoBootloader => _localization.Get("firmware.fail.noBootloader"),
         FlashFailure.WrongMcu => _localization.Get("firmware.fail.wrongMcu"),
         FlashFailure.ImageTooLarge => _localization.Get("firmware.fail.tooLarge"),
         FlashFailure.WriteFailed => _localization.Get("firmware.fail.write"),
         FlashFailure.VerifyFailed => _localization.Get("firmware.fail.verify"),
         FlashFailure.VersionNotConfirmed => _localization.Get("firmware.result.notConfirmed"),
-        FlashFailure.PortLostAfterReset => _localization.Get("firmware.fail.portLost"),
+        FlashFailure.PortLost => _localization.Get("firmware.fail.portLost"),
         FlashFailure.Cancelled => _localization.Get("firmware.fail.cancelled"),
         _ => _localization.Get("firmware.result.unknown"),
     };

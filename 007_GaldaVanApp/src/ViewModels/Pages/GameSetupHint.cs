@@ -32,7 +32,7 @@ public static class GameSetupHint
     };
 
     /// <summary>
-    /// The key identifies the hint, for example "NoData|acc|True", and changes whenever the wait
+    /// The key identifies the hint, for example "UdpNoData|acc|True", and changes whenever the wait
     /// reason, game or detection mode changes. Both parts are empty when no hint applies.
     /// </summary>
     public static (string Key, string Text) Build(
@@ -49,9 +49,9 @@ public static class GameSetupHint
         // port as {1}.
         var intro = game.WaitReason switch
         {
-            TelemetryWaitReason.PortInUse => string.Format(localization.Get("home.hint.udpPortInUse"), name, port),
-            TelemetryWaitReason.NoData => string.Format(localization.Get("home.hint.udpNoData"), name, port),
-            TelemetryWaitReason.NotExposed => string.Format(localization.Get("home.hint.sharedMemory"), name, port),
+            TelemetryWaitReason.UdpPortInUse => string.Format(localization.Get("home.hint.udpPortInUse"), name, port),
+            TelemetryWaitReason.UdpNoData => string.Format(localization.Get("home.hint.udpNoData"), name, port),
+            TelemetryWaitReason.SharedMemoryUnavailable => string.Format(localization.Get("home.hint.sharedMemory"), name, port),
             _ => null,
         };
 
@@ -67,7 +67,7 @@ public static class GameSetupHint
         if (intro is null) return (string.Empty, string.Empty);
 
         // Pas d'étape de configuration quand le port est déjà pris.
-        var setupStep = game.WaitReason == TelemetryWaitReason.PortInUse
+        var setupStep = game.WaitReason == TelemetryWaitReason.UdpPortInUse
             ? null
             : SetupStep(game.GameId, port, localization);
 

@@ -150,7 +150,7 @@ public sealed partial class HomeViewModel : ViewModelBase
     /// </summary>
     private void ApplyUpdateResult(UpdateCheckResult r)
     {
-        bool available = r.Availability == UpdateAvailability.Available;
+        bool available = r.Availability == UpdateAvailability.UpdateAvailable;
         UpdateSettings u = _settings.Current.Updates;
         // Firmware updates are never auto-applied, so they always get the banner. Other updates
         // are hidden when auto-install is enabled.
@@ -306,7 +306,7 @@ public sealed partial class HomeViewModel : ViewModelBase
         // Must match the fallback in BuildDeviceStatusText. A runtime error counts against a
         // disconnected device only while the runtime is not Stopped.
         bool hasDeviceError = s.DeviceState.LastError != null
-                              || (!s.DeviceState.IsConnected && s.LastError != null && s.Status != RuntimeStatus.Stopped);
+                              || (!s.DeviceState.IsConnected && !string.IsNullOrEmpty(s.LastError) && s.Status != RuntimeStatus.Stopped);
         IsDeviceDanger = hasDeviceError;
         IsDeviceOk = s.DeviceState.IsConnected && s.DeviceState.LastError == null;
         // Exactly one of Ok, Danger or Muted applies, except when connected with an error; then

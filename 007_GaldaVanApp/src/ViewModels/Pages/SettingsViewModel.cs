@@ -402,7 +402,7 @@ public sealed partial class SettingsViewModel : ViewModelBase
         UpdateStatusMessage = L["settings.updates.checking"];
         try
         {
-            var result = await _updates.CheckForUpdatesAsync(force: true);
+            var result = await _updates.CheckForUpdatesAsync(manual: true);
             ApplyUpdateResult(result);
         }
         catch (Exception ex)
@@ -451,15 +451,15 @@ public sealed partial class SettingsViewModel : ViewModelBase
     private void ApplyUpdateResult(UpdateCheckResult result)
     {
         UpdateAvailable = result.Availability == UpdateAvailability.UpdateAvailable;
-        UpdateStatusIsError = result.Availability == UpdateAvailability.Error;
+        UpdateStatusIsError = result.Availability == UpdateAvailability.Failed;
         // A null version formats as empty. Unknown states clear the message.
         UpdateStatusMessage = result.Availability switch
         {
             UpdateAvailability.UpdateAvailable => string.Format(L["settings.updates.available"], result.AvailableVersion ?? string.Empty),
             UpdateAvailability.UpToDate => L["settings.updates.upToDate"],
             UpdateAvailability.Disabled => L["settings.updates.disabled"],
-            UpdateAvailability.ApplicationNotInstalled => L["settings.updates.notInstalled"],
-            UpdateAvailability.Error => L["settings.updates.failed"],
+            UpdateAvailability.NotInstalled => L["settings.updates.notInstalled"],
+            UpdateAvailability.Failed => L["settings.updates.failed"],
             _ => string.Empty
         };
     }
