@@ -66,8 +66,11 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     /// <summary>Start is offered only while the runtime is stopped or faulted.</summary>
     public bool CanStart => !IsRunning && !IsTransitioning;
 
+    private readonly string _appVersion;
+
     /// <summary>The app version shown at the bottom of the sidebar.</summary>
-    public string VersionLabel { get; }
+    [ObservableProperty]
+    private string _versionLabel = string.Empty;
 
     public MainWindowViewModel(
         IServiceProvider services,
@@ -87,7 +90,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         _settings = settings;
         _logger = logger;
 
-        VersionLabel = "v" + updates.CurrentVersion;
+        _appVersion = updates.CurrentVersion;
 
         NavItems.Add(new NavItem(NavKey.Home, "nav.home", Geometry.Parse(
             "M3 10.5 12 3l9 7.5V20a1 1 0 0 1-1 1h-5v-6H9v6H4a1 1 0 0 1-1-1z")));
@@ -210,6 +213,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     private void RefreshTitles()
     {
         foreach (var item in NavItems) item.Title = L[item.TitleKey];
+        VersionLabel = L["main.version"] + " " + _appVersion;
     }
 
     private bool ResolveIsDark()
@@ -239,9 +243,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         var deviceError = s.DeviceState.LastError;
         ShowDeviceWarning = !string.IsNullOrWhiteSpace(deviceError)
                             || (s.Status is (RuntimeStatus.Running or RuntimeStatus.Faulted) && !s.DeviceState.IsConnected);
-        DeviceWarning = string.IsNullOrWhiteSpace(deviceError)
-            ? L["main.deviceWarning.disconnected"]
-            : string.Format(L["main.deviceWarning.error"], deviceError);
+        DeviceWarning = string.IsNullOrWhiteSpace(deviceError) ? L["main.deviceWarning"] : deviceError;
     }
 
     public override void Dispose()

@@ -222,7 +222,7 @@ public partial class MainWindow : Window
 
         var brand = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
         brand.Classes.Add("titlebarBrand");
-        brand.Bind(TextBlock.TextProperty, new Binding("L[main.titlebarBrand]"));
+        brand.Bind(TextBlock.TextProperty, new Binding("L[app.brand]"));
         Grid.SetColumn(brand, 0);
         layout.Children.Add(brand);
 

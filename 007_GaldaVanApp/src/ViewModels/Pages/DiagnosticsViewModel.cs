@@ -32,6 +32,10 @@ public sealed partial class DiagnosticsViewModel : ViewModelBase
     [ObservableProperty, NotifyPropertyChangedFor(nameof(HasError))] private string _lastError = string.Empty;
     [ObservableProperty] private string _lastTelemetryText = "—";
     [ObservableProperty] private string _lastCommandText = "—";
+    [ObservableProperty] private bool _isConnected;
+    [ObservableProperty] private string _portName = "—";
+    [ObservableProperty] private string _firmwareVersion = "—";
+    [ObservableProperty] private string _activeGame = "—";
 
     public DiagnosticsViewModel(
         IDiagnosticsService diagnostics,
@@ -105,6 +109,10 @@ public sealed partial class DiagnosticsViewModel : ViewModelBase
     private void Refresh(AppRuntimeState s)
     {
         IsRunning = s.Status == RuntimeStatus.Running;
+        IsConnected = s.DeviceState.IsConnected;
+        PortName = s.DeviceState.PortName ?? "—";
+        FirmwareVersion = s.DeviceState.FirmwareVersion ?? "—";
+        ActiveGame = string.IsNullOrEmpty(s.GameStatus.DisplayName) ? "—" : s.GameStatus.DisplayName;
         // A null telemetry frame or command keeps the previous text rather than resetting it to
         // "—".
         if (s.LatestTelemetry is { } f)

@@ -88,6 +88,9 @@ public sealed partial class HomeViewModel : ViewModelBase
     private bool _isDeviceMuted = true;
 
     [ObservableProperty]
+    private bool _isDeviceConnected;
+
+    [ObservableProperty]
     private bool _isRuntimeOk;
 
     [ObservableProperty]
@@ -175,6 +178,10 @@ public sealed partial class HomeViewModel : ViewModelBase
     [ObservableProperty]
     private bool _updateInstalling;
 
+    /// <summary>Set when the last install from the banner failed.</summary>
+    [ObservableProperty]
+    private bool _hasBannerError;
+
     [RelayCommand]
     private async Task InstallUpdateAsync()
     {
@@ -187,6 +194,7 @@ public sealed partial class HomeViewModel : ViewModelBase
         // ConfigureAwait(true) below resumes on the UI thread, so resetting this flag in finally
         // stays on that thread.
         UpdateInstalling = true;
+        HasBannerError = false;
         try
         {
             // On success the installer restarts the app, so this only returns on a
@@ -198,6 +206,7 @@ public sealed partial class HomeViewModel : ViewModelBase
         catch (Exception ex)
         {
             _logger.LogError(ex, "Installing the update from the Home banner failed");
+            HasBannerError = true;
         }
         finally
         {
@@ -312,6 +321,7 @@ public sealed partial class HomeViewModel : ViewModelBase
         // Exactly one of Ok, Danger or Muted applies, except when connected with an error; then
         // only Danger is set.
         IsDeviceMuted = !s.DeviceState.IsConnected && !hasDeviceError;
+        IsDeviceConnected = s.DeviceState.IsConnected;
 
         IsRuntimeOk = s.Status == RuntimeStatus.Running;
         IsRuntimeDanger = s.Status == RuntimeStatus.Faulted;
