@@ -164,8 +164,9 @@ public partial class PresetsView : UserControl
         var limitValue = new Run();
         // The text goes through the converter, but the meter below takes the raw Source.MasterIntensity. A
         // change to the converter's scale therefore does not move the meter. The percent sign is
-        // appended as its own run.
-        limitValue.Bind(Run.TextProperty, new Binding("Source.MasterIntensity") { Converter = FractionToPercentConverter.Instance });
+        // appended as its own run. A run's text binds two-way by default, so the binding is made
+        // one-way: the converter has no way back, and a write-back must not reach the preset.
+        limitValue.Bind(Run.TextProperty, new Binding("Source.MasterIntensity") { Converter = FractionToPercentConverter.Instance, Mode = BindingMode.OneWay });
         limitText.Inlines.Add(limitValue);
         limitText.Inlines.Add(new Run { Text = "%" });
         info.Children.Add(limitText);
@@ -424,11 +425,12 @@ public partial class PresetsView : UserControl
     /// <summary>
     /// Walks up to the nearest ItemsControl and binds through its DataContext, the page view model.
     /// This only works once the card is attached under an ItemsControl; before that the binding has
-    /// no source.
+    /// no source. The walk follows the logical tree, which also holds the text runs that are not
+    /// visuals.
     /// </summary>
     private static Binding PageBinding(string path) => new("DataContext." + path)
     {
-        RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) }
+        RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl), Tree = TreeType.Logical }
     };
 
     /// <summary>

@@ -320,7 +320,7 @@ namespace GaldaVan.App.Views.Pages
             // Bound as a dynamic resource so the colour follows theme switches.
             presetCount.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("TertiaryTextBrush"));
             presetCount.Bind(TextBlock.TextProperty, new Binding("ProfileCountLabel"));
-            presetCount.Bind(ToolTip.TipProperty, new Binding("L[presets.countTooltip]"));
+            presetCount.Bind(ToolTip.TipProperty, new Binding("L[presets.libraryTooltip]"));
             actions.Children.Add(presetCount);
 
             var importButton = new Button();
