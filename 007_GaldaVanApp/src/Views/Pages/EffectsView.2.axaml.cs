@@ -11,14 +11,14 @@ namespace GaldaVan.App.Views.Pages
             var textBlock = new TextBlock();
             // With no source given, the path resolves against the DataContext this block inherits
             // once it joins the visual tree.
-            textBlock.Bind(TextBlock.TextProperty, new Binding("SelectedPresetName"));
+            textBlock.Bind(TextBlock.TextProperty, new Binding("SelectedProfile.Label"));
             return textBlock;
         }
 
         private static object BuildSelectedPresetNameItemText(IServiceProvider serviceProvider)
         {
             var textBlock = new TextBlock();
-            textBlock.Bind(TextBlock.TextProperty, new Binding("SelectedPresetName"));
+            textBlock.Bind(TextBlock.TextProperty, new Binding("SelectedProfile.Label"));
             return textBlock;
         }
     }

@@ -406,10 +406,7 @@ namespace GaldaVan.App.Views.Pages
             var presetList = new ItemsControl();
             presetList.Bind(ItemsControl.ItemsSourceProperty, new Binding("Presets"));
             // Spacing between cards is 12, slightly tighter than the page's 14 between sections.
-            presetList.ItemsPanel = new FuncTemplate<Panel?>(() => new StackPanel
-            {
-                Spacing = 12,
-            });
+            presetList.ItemsPanel = new FuncTemplate<Panel?>(BuildPresetsPanel);
             // The factory ignores its arguments. Each card's controls bind to the PresetItem the
             // ItemsControl sets as their DataContext.
             presetList.ItemTemplate = new FuncDataTemplate<PresetItem>((_, _) => BuildPresetItem());
