@@ -307,12 +307,12 @@ public override void Dispose()
         // Prefers the device's own text, then the app's last command type, then the dash
         // placeholder.
         LastCommandText = s.DeviceState.LastCommand ?? s.LastCommand?.Type.ToString() ?? "—";
-        LastErrorText = s.DeviceState.LastError ?? (string.IsNullOrEmpty(s.LastError) ? "—" : s.LastError);
+        LastErrorText = s.DeviceState.LastError ?? (string.IsNullOrWhiteSpace(s.LastError) ? "—" : s.LastError);
         IsConnected = s.DeviceState.IsConnected;
         // A disconnected device with an app-level error counts as an error only while the runtime
         // is not Stopped. After a stop, the same state shows as muted.
         var error = s.DeviceState.LastError != null
-                    || (!s.DeviceState.IsConnected && !string.IsNullOrEmpty(s.LastError) && s.Status != RuntimeStatus.Stopped);
+                    || (!s.DeviceState.IsConnected && !string.IsNullOrWhiteSpace(s.LastError) && s.Status != RuntimeStatus.Stopped);
         IsDeviceError = error;
         // Ok, Error and Muted are mutually exclusive, and exactly one is true. Connected with no
         // device error gives Ok. A device error, or disconnected with an app error while not

@@ -315,7 +315,7 @@ public sealed partial class HomeViewModel : ViewModelBase
         // Must match the fallback in BuildDeviceStatusText. A runtime error counts against a
         // disconnected device only while the runtime is not Stopped.
         bool hasDeviceError = s.DeviceState.LastError != null
-                              || (!s.DeviceState.IsConnected && !string.IsNullOrEmpty(s.LastError) && s.Status != RuntimeStatus.Stopped);
+                              || (!s.DeviceState.IsConnected && !string.IsNullOrWhiteSpace(s.LastError) && s.Status != RuntimeStatus.Stopped);
         IsDeviceDanger = hasDeviceError;
         IsDeviceOk = s.DeviceState.IsConnected && s.DeviceState.LastError == null;
         // Exactly one of Ok, Danger or Muted applies, except when connected with an error; then
