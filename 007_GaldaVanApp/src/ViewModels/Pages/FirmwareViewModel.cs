@@ -6,6 +6,7 @@ using GaldaVan.Application.Orchestration;
 using GaldaVan.Application.State;
 using GaldaVan.Core.Devices.Firmware;
 using GaldaVan.Core.Settings;
+using GaldaVan.Core.State;
 using GaldaVan.Infrastructure.Localization;
 
 namespace GaldaVan.App.ViewModels.Pages;
@@ -509,7 +510,7 @@ public sealed partial class FirmwareViewModel : ViewModelBase
             latest?.Version,
             _catalog.ConfirmedOnline,
             _catalog.LastCheckedUtc,
-            isPlaceholder: false);
+            userPinnedOlder: false);
 
         // Unknown is flagged as a warning as well as UpdateAvailable, so an unverified state
         // doesn't look settled.

@@ -88,6 +88,9 @@ public sealed partial class HomeViewModel : ViewModelBase
     private bool _isDeviceMuted = true;
 
     [ObservableProperty]
+    private bool _isDeviceConnected;
+
+    [ObservableProperty]
     private bool _isRuntimeOk;
 
     [ObservableProperty]
@@ -150,7 +153,7 @@ public sealed partial class HomeViewModel : ViewModelBase
     /// </summary>
     private void ApplyUpdateResult(UpdateCheckResult r)
     {
-        bool available = r.Availability == UpdateAvailability.Available;
+        bool available = r.Availability == UpdateAvailability.UpdateAvailable;
         UpdateSettings u = _settings.Current.Updates;
         // Firmware updates are never auto-applied, so they always get the banner. Other updates
         // are hidden when auto-install is enabled.
@@ -175,6 +178,10 @@ public sealed partial class HomeViewModel : ViewModelBase
     [ObservableProperty]
     private bool _updateInstalling;
 
+    /// <summary>Set when the last install from the banner failed.</summary>
+    [ObservableProperty]
+    private bool _hasBannerError;
+
     [RelayCommand]
     private async Task InstallUpdateAsync()
     {
@@ -187,6 +194,7 @@ public sealed partial class HomeViewModel : ViewModelBase
         // ConfigureAwait(true) below resumes on the UI thread, so resetting this flag in finally
         // stays on that thread.
         UpdateInstalling = true;
+        HasBannerError = false;
         try
         {
             // On success the installer restarts the app, so this only returns on a
@@ -198,6 +206,7 @@ public sealed partial class HomeViewModel : ViewModelBase
         catch (Exception ex)
         {
             _logger.LogError(ex, "Installing the update from the Home banner failed");
+            HasBannerError = true;
         }
         finally
         {
@@ -306,12 +315,13 @@ public sealed partial class HomeViewModel : ViewModelBase
         // Must match the fallback in BuildDeviceStatusText. A runtime error counts against a
         // disconnected device only while the runtime is not Stopped.
         bool hasDeviceError = s.DeviceState.LastError != null
-                              || (!s.DeviceState.IsConnected && s.LastError != null && s.Status != RuntimeStatus.Stopped);
+                              || (!s.DeviceState.IsConnected && !string.IsNullOrWhiteSpace(s.LastError) && s.Status != RuntimeStatus.Stopped);
         IsDeviceDanger = hasDeviceError;
         IsDeviceOk = s.DeviceState.IsConnected && s.DeviceState.LastError == null;
         // Exactly one of Ok, Danger or Muted applies, except when connected with an error; then
         // only Danger is set.
         IsDeviceMuted = !s.DeviceState.IsConnected && !hasDeviceError;
+        IsDeviceConnected = s.DeviceState.IsConnected;
 
         IsRuntimeOk = s.Status == RuntimeStatus.Running;
         IsRuntimeDanger = s.Status == RuntimeStatus.Faulted;
