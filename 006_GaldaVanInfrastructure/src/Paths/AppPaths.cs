@@ -16,7 +16,7 @@ public sealed class AppPaths
     public AppPaths(string? rootDirectory)
     {
         RootDirectory = string.IsNullOrWhiteSpace(rootDirectory)
-            ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), AppFolderName)
+            ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), AppFolderName)
             : Path.GetFullPath(rootDirectory);
         LogsDirectory = Path.Combine(RootDirectory, "logs");
         DiagnosticsDirectory = Path.Combine(RootDirectory, "diagnostics");
