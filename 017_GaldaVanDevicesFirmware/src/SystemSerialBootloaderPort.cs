@@ -52,6 +52,12 @@ public sealed class SystemSerialBootloaderPort : IAvrBootloaderPort
             {
                 return null;
             }
+            catch (Exception ex) when (ex is InvalidOperationException or IOException)
+            {
+                // The board resets and its port vanishes right after it answers 'E' (the answer
+                // may be lost with it): no reply, as after a timeout.
+                return null;
+            }
         }
 
         return buffer;

@@ -160,11 +160,17 @@ class Bootloader:
                 sig = self.signature
                 self.port.write(bytes([sig & 0xFF, (sig >> 8) & 0xFF, (sig >> 16) & 0xFF]))
                 log(f"BOOT s -> 0x{sig:06X}")
-            elif cmd in "PLTe":
+            elif cmd in "PLe":
                 if cmd == "e":
                     self.flash[:] = b"\xFF" * len(self.flash)
                 self.port.write(b"\r")
                 log(f"BOOT {cmd}")
+            elif cmd in "TDCclxy":
+                # AVR109 commands with a one-byte argument (device type, EEPROM byte, flash
+                # word byte, lock bits, LED): the byte is consumed, not read as a command.
+                self.take(1)
+                self.port.write(b"\r")
+                log(f"BOOT {cmd} (one-byte argument)")
             elif cmd == "A":
                 hi_lo = self.take(2)
                 self.address = (hi_lo[0] << 8) | hi_lo[1]

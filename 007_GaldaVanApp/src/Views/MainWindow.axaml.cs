@@ -400,15 +400,17 @@ public partial class MainWindow : Window
 
         // The matching template builds a view for CurrentPage, and that view gets CurrentPage as
         // its DataContext. A page type needs an entry here to get its view.
+        // Matched by instance type: FuncDataTemplate<T> also matches null, so every empty content
+        // below (an unselected ComboBox) would grow a Home page.
         var pageHost = new ContentControl();
         pageHost.Bind(ContentControl.ContentProperty, new Binding("CurrentPage"));
-        pageHost.DataTemplates.Add(new FuncDataTemplate<HomeViewModel>((_, _) => new HomeView()));
-        pageHost.DataTemplates.Add(new FuncDataTemplate<GamesViewModel>((_, _) => new GamesView()));
-        pageHost.DataTemplates.Add(new FuncDataTemplate<DeviceViewModel>((_, _) => new DeviceView()));
-        pageHost.DataTemplates.Add(new FuncDataTemplate<EffectsViewModel>((_, _) => new EffectsView()));
-        pageHost.DataTemplates.Add(new FuncDataTemplate<PresetsViewModel>((_, _) => new PresetsView()));
-        pageHost.DataTemplates.Add(new FuncDataTemplate<SettingsViewModel>((_, _) => new SettingsView()));
-        pageHost.DataTemplates.Add(new FuncDataTemplate<DiagnosticsViewModel>((_, _) => new DiagnosticsView()));
+        pageHost.DataTemplates.Add(new FuncDataTemplate(typeof(HomeViewModel), (_, _) => new HomeView()));
+        pageHost.DataTemplates.Add(new FuncDataTemplate(typeof(GamesViewModel), (_, _) => new GamesView()));
+        pageHost.DataTemplates.Add(new FuncDataTemplate(typeof(DeviceViewModel), (_, _) => new DeviceView()));
+        pageHost.DataTemplates.Add(new FuncDataTemplate(typeof(EffectsViewModel), (_, _) => new EffectsView()));
+        pageHost.DataTemplates.Add(new FuncDataTemplate(typeof(PresetsViewModel), (_, _) => new PresetsView()));
+        pageHost.DataTemplates.Add(new FuncDataTemplate(typeof(SettingsViewModel), (_, _) => new SettingsView()));
+        pageHost.DataTemplates.Add(new FuncDataTemplate(typeof(DiagnosticsViewModel), (_, _) => new DiagnosticsView()));
         main.Children.Add(pageHost);
 
         return main;

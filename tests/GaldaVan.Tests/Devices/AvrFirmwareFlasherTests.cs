@@ -13,9 +13,10 @@ public class AvrFirmwareFlasherTests
     private readonly FlashInProgressGate _gate = new();
     private readonly List<(string Port, int Baud)> _bootOpens = new();
     private readonly InMemoryAvr109Bootloader _bootloader = new();
+    private readonly MemorySettingsStore _settings = new();
 
     private AvrFirmwareFlasher Flasher() => new(_ports, new FixedDiscovery(_discovered),
-        new BootloaderPortLocator(_ports, NullLogger<BootloaderPortLocator>.Instance), _gate, new MemorySettingsStore(),
+        new BootloaderPortLocator(_ports, NullLogger<BootloaderPortLocator>.Instance), _gate, _settings,
         NullLogger<AvrFirmwareFlasher>.Instance, (port, baud) =>
         {
             _bootOpens.Add((port, baud));
@@ -113,6 +114,103 @@ public class AvrFirmwareFlasherTests
         Assert.Equal([1, 2, 3, 4, 5], _bootloader.Flash[..5]);
         Assert.Contains((FlashPhase.Verifying, true), phases);
         Assert.Equal(FlashFailure.Cancelled, result.Failure);
+        Assert.False(_gate.IsFlashing);
+    }
+
+    private const string AppPort = "/nonexistent-gv/ttyApp0";
+    private const string BootPort = "/nonexistent-gv/ttyBoot1";
+
+    private static DiscoveredDevice Belt(string version) => new()
+    {
+        PortName = AppPort, Vendor = "GALDAVAN", ProductCode = "shakebelt", FirmwareVersion = version, IsGaldaVan = true,
+    };
+
+    [Fact]
+    public async Task Flash_ReFlashResetsIntoTheNewPortProgramsVerifiesAndConfirms()
+    {
+        _ports.Ports.Add(new SerialPortInfo { PortName = AppPort });
+        _discovered.Add(Belt("1.0.0"));
+        _settings.Current.Device.Serial.RebootDelayMs = 0;
+        var phases = new List<FlashPhase>();
+
+        // Runs the flasher's own reboot wait (its 1.5 s floor) to reach the confirmation.
+        var result = await Flasher().FlashAsync(Request(FlashMode.ReFlash, Image(), AppPort), new InlineProgress(p =>
+        {
+            phases.Add(p.Phase);
+            if (p.Phase != FlashPhase.WaitingForBootloader)
+                return;
+            // The touch reset took the app port away; the bootloader appears on a new one, and
+            // after the flash the belt reports the image's version.
+            _ports.Ports[0] = new SerialPortInfo { PortName = BootPort, Vid = "2341" };
+            _discovered[0] = Belt("1.2.0");
+        }), CancellationToken.None);
+
+        Assert.True(result.Success, result.Message);
+        Assert.Equal([(BootPort, 57600)], _bootOpens);
+        Assert.Equal([1, 2, 3, 4, 5], _bootloader.Flash[..5]);
+        Assert.Equal(['S', 's', 'P', 'A', 'B', 'A', 'g', 'L', 'E'], _bootloader.Commands);
+        Assert.True(result.ReadBackVerified);
+        Assert.True(result.VersionConfirmed);
+        Assert.Equal(new FirmwareVersion(1, 2, 0), result.ConfirmedVersion);
+        Assert.Equal(AppPort, result.FinalPortName);
+        Assert.Equal([FlashPhase.Preparing, FlashPhase.WaitingForBootloader, FlashPhase.Writing, FlashPhase.Verifying,
+            FlashPhase.Rebooting, FlashPhase.Confirming, FlashPhase.Done], phases);
+        Assert.False(_gate.IsFlashing);
+    }
+
+    [Fact]
+    public async Task Flash_ReFlashWithoutANamedPortIsNoTargetEvenWhenPreflightPicksOne()
+    {
+        _discovered.Add(Belt("1.0.0"));
+
+        var result = await Flasher().FlashAsync(Request(FlashMode.ReFlash, Image()), null, CancellationToken.None);
+
+        Assert.Equal(FlashFailure.NoTarget, result.Failure);
+        Assert.Empty(_bootOpens);
+        Assert.False(_gate.IsFlashing);
+    }
+
+    [Fact]
+    public async Task Flash_SeveralAvrBoardsAfterTheResetAbortBeforeTheBootloader()
+    {
+        _ports.Ports.Add(new SerialPortInfo { PortName = AppPort });
+        _discovered.Add(Belt("1.0.0"));
+
+        var result = await Flasher().FlashAsync(Request(FlashMode.ReFlash, Image(), AppPort), new InlineProgress(p =>
+        {
+            if (p.Phase == FlashPhase.Preparing)
+                _ports.Ports.AddRange([new SerialPortInfo { PortName = "COM5", Vid = "2341" }, new SerialPortInfo { PortName = "COM6", Vid = "1A86" }]);
+        }), CancellationToken.None);
+
+        Assert.Equal(FlashFailure.MultipleDevices, result.Failure);
+        Assert.Empty(_bootOpens);
+    }
+
+    [Fact]
+    public async Task Flash_WrongSignatureIsWrongMcuAndNothingIsWritten()
+    {
+        _ports.Ports.Add(new SerialPortInfo { PortName = "COM5", Vid = "2341" });
+        _bootloader.Signature = 0x1E950F;
+
+        var result = await Flasher().FlashAsync(Request(FlashMode.Recover, Image(), "COM5"), null, CancellationToken.None);
+
+        Assert.Equal(FlashFailure.WrongMcu, result.Failure);
+        Assert.Contains("0x1E950F", result.Message);
+        Assert.DoesNotContain('B', _bootloader.Commands);
+        Assert.True(_bootloader.Disposed);
+    }
+
+    [Fact]
+    public async Task Flash_BootloaderPortThatWillNotOpenIsPortLost()
+    {
+        _ports.Ports.Add(new SerialPortInfo { PortName = BootPort, Vid = "2341" });
+        var flasher = new AvrFirmwareFlasher(_ports, new FixedDiscovery(_discovered),
+            new BootloaderPortLocator(_ports, NullLogger<BootloaderPortLocator>.Instance), _gate, _settings,
+            NullLogger<AvrFirmwareFlasher>.Instance, (port, baud) => new SystemSerialBootloaderPort(port, baud));
+
+        var result = await flasher.FlashAsync(Request(FlashMode.Recover, Image(), BootPort), null, CancellationToken.None);
+
+        Assert.Equal(FlashFailure.PortLost, result.Failure);
         Assert.False(_gate.IsFlashing);
     }
 

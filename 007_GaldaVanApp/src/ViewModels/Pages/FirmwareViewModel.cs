@@ -33,6 +33,9 @@ public sealed partial class FirmwareViewModel : ViewModelBase
     /// </summary>
     private readonly CancellationTokenSource _disposeCts = new();
 
+    /// <summary>Port of the device the last detect showed; the one Update flashes.</summary>
+    private string? _detectedPortName;
+
     public FirmwareViewModel(
         IFirmwareFlasher flasher,
         IFirmwareCatalog catalog,
@@ -131,7 +134,11 @@ public sealed partial class FirmwareViewModel : ViewModelBase
     private bool _statusIsSuccess;
 
     [RelayCommand]
-    private Task DetectAsync() => DetectCoreAsync(allowScan: true);
+    private Task DetectAsync()
+    {
+        ClearStatus();
+        return DetectCoreAsync(allowScan: true);
+    }
 
     /// <summary>
     /// Detect/refresh. Never flashes: uses the runtime's connected device or a candidate scan,
@@ -147,7 +154,6 @@ public sealed partial class FirmwareViewModel : ViewModelBase
         }
 
         IsBusy = true;
-        ClearStatus();
         try
         {
             // The manifest has to be loaded before GetLatest is queried in ResolveTarget and
@@ -201,6 +207,7 @@ public sealed partial class FirmwareViewModel : ViewModelBase
             // This is called with null when there is no device or the version didn't parse, so the
             // update service also learns that the version is unknown.
             _firmwareUpdates.NotifyDeviceFirmware(currentVersion?.ToString());
+            _detectedPortName = HasDevice ? portName : null;
             if (HasDevice)
             {
                 DetectedSummary = string.Format(
@@ -379,8 +386,8 @@ public sealed partial class FirmwareViewModel : ViewModelBase
             ShowProgress = false;
             RaiseCanChanged();
             // The re-detect runs after every flash outcome and may scan, so the page shows the
-            // device as it is after the reset.
-            await DetectAsync().ConfigureAwait(true);
+            // device as it is after the reset; it keeps the flash result text.
+            await DetectCoreAsync(allowScan: true).ConfigureAwait(true);
         }
     }
 
@@ -534,16 +541,17 @@ public sealed partial class FirmwareViewModel : ViewModelBase
 
     private string? ResolveTargetPort()
     {
-        // Prefer the port the runtime currently reports; fall back to the last target port.
+        // Prefer the port the runtime currently reports; fall back to the detected or last target port.
         var state = _state.Current;
-        // Prefer the runtime's current port, then the last successful target port. The result is
-        // null when neither is set.
+        // Prefer the runtime's current port (gone once the runtime is stopped for the flash), then
+        // the port detect showed, then the last successful target port. The result is null when
+        // none is set.
         if (!string.IsNullOrWhiteSpace(state.DeviceState.PortName))
         {
             return state.DeviceState.PortName;
         }
 
-        return _settings.Current.Firmware.LastTargetPort;
+        return _detectedPortName ?? _settings.Current.Firmware.LastTargetPort;
     }
 
     /// <summary>
