@@ -30,7 +30,7 @@ GAMES = {
     # game id: (layout, default process name)
     "dirt-rally": ("codemasters", "dirtrally2"),
     "dirt-4": ("codemasters", "dirt4"),
-    "f1": ("codemasters", "F1_24"),
+    "f1": ("codemasters", "F1_2018"),
     "wrc": ("wrc", "WRC"),
     "richard-burns-rally": ("rbr", "RichardBurnsRally_SSE"),
     "forza": ("forza-motorsport", "ForzaMotorsport"),

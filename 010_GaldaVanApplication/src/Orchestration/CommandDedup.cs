@@ -4,7 +4,8 @@ using GaldaVan.Core.Effects;
 
 /// <summary>
 /// Dedup comparison for continuous (per-tick) commands. Intensities are clamped to [0, 1]
-/// and compared as integer percent, so levels above 1.0 all count as 100.
+/// and compared as integer percent, so levels above 1.0 all count as 100. A Stop after a Stop (the
+/// engine's answer to every frame of an inactive session) is a duplicate too.
 /// </summary>
 internal static class CommandDedup
 {
@@ -18,6 +19,7 @@ internal static class CommandDedup
             ShakebeltCommandType.SetIntensity =>
                 RoundPct(last.Intensity) == RoundPct(current.Intensity),
             ShakebeltCommandType.ChannelSpeeds => true,
+            ShakebeltCommandType.Stop => true,
             _ => false
         };
     }

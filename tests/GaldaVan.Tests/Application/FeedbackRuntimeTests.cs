@@ -59,7 +59,10 @@ public class FeedbackRuntimeTests
     {
         var rig = await Rig.StartAsync();
         rig.Game.Push(Frame(active: false));
-        await Until(() => rig.Belt.Sent.Any(c => c.Type == ShakebeltCommandType.Stop));
+        var idle = Frame(active: false);
+        rig.Game.Push(idle);
+        await Until(() => rig.State.Current.LatestTelemetry == idle);
+        Assert.Single(rig.Belt.Sent, c => c.Type == ShakebeltCommandType.Stop);
         rig.Game.Push(Frame(g: 1.0, at: DateTimeOffset.UtcNow.AddSeconds(-5)));
         await Until(() => rig.Belt.Sent.Any(c => c.Type == ShakebeltCommandType.SafeStop && c.SourceEffect == "telemetry-stale"));
         Assert.DoesNotContain(rig.Belt.Sent, c => c.Type == ShakebeltCommandType.SetIntensity);
