@@ -17,6 +17,15 @@ public sealed class GameProcessDetector
     /// </summary>
     private const int CacheMs = 1000;
 
+    /// <summary>
+    /// Names of the running processes, one enumeration shared by every game's detector: asking
+    /// each name of each game in turn cost hundreds of milliseconds a scan, stalling the frames.
+    /// </summary>
+    private static readonly object SnapshotGate = new();
+    private static HashSet<string> _runningNames = new(StringComparer.OrdinalIgnoreCase);
+    private static long _snapshotAtTick;
+    private static bool _snapshotTaken;
+
     private readonly string _gameId;
     private readonly string _displayName;
     private readonly IReadOnlyList<string> _processNames;
@@ -83,20 +92,42 @@ public sealed class GameProcessDetector
 
     private bool AnyProcessRunning()
     {
-        foreach (var name in _processNames.Concat(_settings.Current.Telemetry.LocatedProcessNamesFor(_gameId)))
+        var running = RunningProcessNames();
+        return _processNames.Concat(_settings.Current.Telemetry.LocatedProcessNamesFor(_gameId)).Any(running.Contains);
+    }
+
+    /// <summary>The running process names, enumerated at most once per <see cref="CacheMs"/>.</summary>
+    private static HashSet<string> RunningProcessNames()
+    {
+        lock (SnapshotGate)
         {
-            var processes = Process.GetProcessesByName(name);
-            foreach (var process in processes)
+            var now = Environment.TickCount64;
+            if (_snapshotTaken && now - _snapshotAtTick < CacheMs)
             {
-                process.Dispose();
+                return _runningNames;
             }
 
-            if (processes.Length > 0)
+            var names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            foreach (var process in Process.GetProcesses())
             {
-                return true;
+                try
+                {
+                    names.Add(process.ProcessName);
+                }
+                catch (InvalidOperationException)
+                {
+                    // The process exited while being listed.
+                }
+                finally
+                {
+                    process.Dispose();
+                }
             }
+
+            _runningNames = names;
+            _snapshotAtTick = now;
+            _snapshotTaken = true;
+            return names;
         }
-
-        return false;
     }
 }
