@@ -54,15 +54,17 @@ public class UdpTelemetryProviderBaseTests
         Assert.False(frame.IsGameRunning);
     }
 
-    [Fact]
-    public async Task Silence_YieldsNoDataFrameStampedByTheDetector()
+    [Theory]
+    [InlineData(true, TelemetryWaitReason.UdpNoData)]
+    [InlineData(false, TelemetryWaitReason.None)]
+    public async Task Silence_YieldsNoDataFrameOnlyWhileTheGameRuns(bool running, TelemetryWaitReason reason)
     {
         var (settings, _) = Loopback();
 
-        var frame = await FirstFrameAsync(Provider(settings, OwnProcessName));
+        var frame = await FirstFrameAsync(Provider(settings, running ? OwnProcessName : "no-such-game-process"));
 
-        Assert.Equal(TelemetryWaitReason.UdpNoData, frame.WaitReason);
-        Assert.True(frame.IsGameRunning);
+        Assert.Equal(reason, frame.WaitReason);
+        Assert.Equal(running, frame.IsGameRunning);
         Assert.False(frame.IsSessionActive);
     }
 }
