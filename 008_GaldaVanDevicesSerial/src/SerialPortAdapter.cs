@@ -65,6 +65,11 @@ namespace GaldaVan.Devices.Serial
             // Close does nothing when the port was never opened or is already closed.
             if (_port?.IsOpen == true)
             {
+                // The stream is closed first. Off Windows, SerialPort.Close waits until the write
+                // queue is empty, and a write made after the device vanished (its I/O loop has
+                // ended) never leaves the queue, so that close would never return. Every write here
+                // has finished or timed out before Close, so nothing is lost.
+                _port.BaseStream.Close();
                 _port.Close();
             }
         }
