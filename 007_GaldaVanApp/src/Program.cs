@@ -131,7 +131,7 @@ internal static class Program
         await fw.InitializeAsync(CancellationToken.None).ConfigureAwait(false);
     }
 
-    private static void ApplyCliOverrides(string[] args, AppSettings settings)
+    internal static void ApplyCliOverrides(string[] args, AppSettings settings)
     {
         // Arguments take the form key=value; for example "--BAUD=115200" gives key "--baud" and
         // value "115200". Keys ignore case, values are kept as typed, and a later duplicate wins.
