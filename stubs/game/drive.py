@@ -19,6 +19,7 @@ index bytes, rpm, max rpm. Richard Burns Rally (NGP): 664 bytes, throttle @28, b
 import argparse
 import os
 import shutil
+import signal
 import socket
 import struct
 import subprocess
@@ -114,6 +115,10 @@ def main():
     parser.add_argument("--linger", type=float, default=0, help="seconds the process stays after the drive")
     args = parser.parse_args()
 
+    def stop(*_):
+        raise KeyboardInterrupt
+
+    signal.signal(signal.SIGTERM, stop)
     layout, default_process = GAMES[args.game]
     process = None
     workdir = tempfile.mkdtemp(prefix="galdavan-game.")
