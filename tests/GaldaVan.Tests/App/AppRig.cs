@@ -74,6 +74,10 @@ internal sealed class AppRig : IAsyncDisposable
         return true;
     }, CancellationToken.None);
 
+    /// <summary>Runs <paramref name="test"/> on the session's UI thread, without a container.</summary>
+    public static Task OnUiThread(Func<Task> test) =>
+        Session.Dispatch(async () => { await test(); return true; }, CancellationToken.None);
+
     /// <summary>Waits, letting the dispatcher run posted work and timers, until the condition holds.</summary>
     public static async Task Until(Func<bool> condition, int timeoutMs = 5000)
     {

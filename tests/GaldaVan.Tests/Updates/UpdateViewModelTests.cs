@@ -7,6 +7,7 @@ using GaldaVan.Core.Presets;
 using GaldaVan.Core.Updates;
 using GaldaVan.Infrastructure.Localization;
 using Microsoft.Extensions.Logging.Abstractions;
+using GaldaVan.Tests.App;
 
 namespace GaldaVan.Tests.Updates;
 
@@ -18,8 +19,8 @@ public class UpdateViewModelTests
     [InlineData(UpdateAvailability.NotInstalled, "Updates need an installed copy of GaldaVan.", false)]
     [InlineData(UpdateAvailability.Disabled, "Updates are turned off.", false)]
     [InlineData(UpdateAvailability.Failed, "The update check failed.", true)]
-    public async Task SettingsCheck_ShowsTextAndInstallButtonPerResult(
-        UpdateAvailability availability, string text, bool isError)
+    public Task SettingsCheck_ShowsTextAndInstallButtonPerResult(
+        UpdateAvailability availability, string text, bool isError) => AppRig.OnUiThread(async () =>
     {
         var updates = new FakeUpdateService();
         using var vm = Settings(updates);
@@ -32,10 +33,10 @@ public class UpdateViewModelTests
         Assert.Equal(isError, vm.UpdateStatusIsError);
         Assert.Equal(availability == UpdateAvailability.UpdateAvailable, vm.UpdateAvailable);
         Assert.False(vm.IsCheckingUpdates);
-    }
+    });
 
     [Fact]
-    public async Task SettingsInstall_ThatReturnsWithoutRestart_ReportsFailure()
+    public Task SettingsInstall_ThatReturnsWithoutRestart_ReportsFailure() => AppRig.OnUiThread(async () =>
     {
         var updates = new FakeUpdateService { LastResult = new(UpdateAvailability.UpdateAvailable, "1.0.0", "1.1.0") };
         var installs = 0;
@@ -47,7 +48,7 @@ public class UpdateViewModelTests
         Assert.Equal("The update check failed.", vm.UpdateStatusMessage);
         Assert.True(vm.UpdateStatusIsError);
         Assert.False(vm.UpdateActionInProgress);
-    }
+    });
 
     [Theory]
     // availability, includes firmware, auto-install on -> banner shown
@@ -58,8 +59,8 @@ public class UpdateViewModelTests
     [InlineData(UpdateAvailability.NotInstalled, false, false, false)]
     [InlineData(UpdateAvailability.Disabled, false, false, false)]
     [InlineData(UpdateAvailability.Failed, false, false, false)]
-    public void HomeBanner_ShowsOnlyAnUpdateTheUserMustInstall(
-        UpdateAvailability availability, bool firmware, bool autoInstall, bool shown)
+    public Task HomeBanner_ShowsOnlyAnUpdateTheUserMustInstall(
+        UpdateAvailability availability, bool firmware, bool autoInstall, bool shown) => AppRig.OnUiThread(() =>
     {
         var updates = new FakeUpdateService { LastResult = new(availability, "1.0.0", "1.1.0", null, firmware) };
         var settings = new FakeSettingsStore();
@@ -69,10 +70,11 @@ public class UpdateViewModelTests
         Assert.Equal(shown, vm.UpdateBannerVisible);
         Assert.Equal(shown && firmware, vm.UpdateIncludesFirmware);
         Assert.Equal("Version 1.1.0 is available.", vm.UpdateBannerText);
-    }
+        return Task.CompletedTask;
+    });
 
     [Fact]
-    public async Task HomeBannerInstall_Failure_MarksTheBanner()
+    public Task HomeBannerInstall_Failure_MarksTheBanner() => AppRig.OnUiThread(async () =>
     {
         var updates = new FakeUpdateService { LastResult = new(UpdateAvailability.UpdateAvailable, "1.0.0", "1.1.0") };
         using var vm = Home(updates, new FakeSettingsStore(), new Installer(() => throw new IOException("disk full")));
@@ -81,7 +83,7 @@ public class UpdateViewModelTests
 
         Assert.True(vm.HasBannerError);
         Assert.False(vm.UpdateInstalling);
-    }
+    });
 
     private static SettingsViewModel Settings(FakeUpdateService updates, IUpdateInstaller? installer = null) =>
         new(new FakeSettingsStore(), Localization(), Inert.Of<IStartupService>(), updates,
