@@ -93,6 +93,8 @@ public sealed class AutoUpdateCoordinator : IDisposable, IUpdateInstaller
         // Backoff sequence on repeated failures: 5, 10, 20, 40, then 60 minutes for every later
         // retry.
         var backoff = MinBackoff;
+        // The first cycle is the start-up check, which Updates.CheckOnStartup can turn off.
+        var startup = true;
         while (!ct.IsCancellationRequested)
         {
             var delay = CheckInterval;
@@ -100,7 +102,7 @@ public sealed class AutoUpdateCoordinator : IDisposable, IUpdateInstaller
             {
                 // Settings are read each cycle, so enabling or disabling updates takes effect on
                 // the next wake-up. While disabled the loop still wakes every 4 h.
-                if (_settings.Current.Updates.Enabled)
+                if (_settings.Current.Updates.Enabled && (!startup || _settings.Current.Updates.CheckOnStartup))
                 {
                     var result = await _updates.CheckForUpdatesAsync(manual: false, ct).ConfigureAwait(false);
                     if (result.Availability == UpdateAvailability.Failed)
@@ -133,6 +135,7 @@ public sealed class AutoUpdateCoordinator : IDisposable, IUpdateInstaller
                 backoff = NextBackoff(backoff);
             }
 
+            startup = false;
             try { await Task.Delay(delay, ct).ConfigureAwait(false); }
             catch (OperationCanceledException) { break; }
         }
