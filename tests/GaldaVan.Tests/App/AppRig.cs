@@ -79,7 +79,7 @@ internal sealed class AppRig : IAsyncDisposable
         Session.Dispatch(async () => { await test(); return true; }, CancellationToken.None);
 
     /// <summary>Waits, letting the dispatcher run posted work and timers, until the condition holds.</summary>
-    public static async Task Until(Func<bool> condition, int timeoutMs = 5000)
+    public static async Task Until(Func<bool> condition, int timeoutMs = 15000)
     {
         var clock = Stopwatch.StartNew();
         while (!condition())

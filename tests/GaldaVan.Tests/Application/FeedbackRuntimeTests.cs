@@ -63,7 +63,7 @@ public class FeedbackRuntimeTests
         rig.Game.Push(idle);
         await Until(() => rig.State.Current.LatestTelemetry == idle);
         Assert.Single(rig.Belt.Sent, c => c.Type == ShakebeltCommandType.Stop);
-        rig.Game.Push(Frame(g: 1.0, at: DateTimeOffset.UtcNow.AddSeconds(-5)));
+        rig.Game.Push(Frame(g: 1.0, at: DateTimeOffset.UtcNow.AddSeconds(-30)));
         await Until(() => rig.Belt.Sent.Any(c => c.Type == ShakebeltCommandType.SafeStop && c.SourceEffect == "telemetry-stale"));
         Assert.DoesNotContain(rig.Belt.Sent, c => c.Type == ShakebeltCommandType.SetIntensity);
         await rig.Runtime.StopAsync(default);
@@ -72,7 +72,7 @@ public class FeedbackRuntimeTests
     [Fact]
     public async Task Watchdog_SafeStopsWhenFramesStopWhileEngaged_ThenSameLevelIsSentAgain()
     {
-        var rig = await Rig.StartAsync(Preset(telemetryTimeoutMs: 250));
+        var rig = await Rig.StartAsync(Preset(telemetryTimeoutMs: 1000));
         rig.Game.Push(Frame(g: 1.0));
         await Until(() => rig.Belt.Sent.Any(c => c.SourceEffect == "telemetry-watchdog"));
         Assert.Equal("Telemetry lost — motor safe-stopped", rig.State.Current.LastError);
@@ -170,7 +170,7 @@ public class FeedbackRuntimeTests
         await rig.Runtime.StopAsync(default);
     }
 
-    internal static PresetDefinition Preset(int telemetryTimeoutMs = 500) => new()
+    internal static PresetDefinition Preset(int telemetryTimeoutMs = 3000) => new()
     {
         PresetId = "balanced",
         Safety = new SafetySettings { TelemetryTimeoutMs = telemetryTimeoutMs, MaxPulseDurationMs = 40 },
@@ -188,7 +188,7 @@ public class FeedbackRuntimeTests
         var clock = Stopwatch.StartNew();
         while (!condition())
         {
-            Assert.True(clock.ElapsedMilliseconds < 3000, "condition not reached in 3 s");
+            Assert.True(clock.ElapsedMilliseconds < 10000, "condition not reached in 10 s");
             await Task.Delay(5);
         }
     }

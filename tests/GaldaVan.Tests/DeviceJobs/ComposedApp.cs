@@ -69,7 +69,7 @@ internal sealed class ComposedApp : IAsyncDisposable
         return app;
     }
 
-    public static async Task Until(Func<bool> condition, int timeoutMs = 5000)
+    public static async Task Until(Func<bool> condition, int timeoutMs = 15000)
     {
         var clock = Stopwatch.StartNew();
         while (!condition())

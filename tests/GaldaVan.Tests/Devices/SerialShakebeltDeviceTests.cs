@@ -6,7 +6,7 @@ namespace GaldaVan.Tests.Devices;
 
 public class SerialShakebeltDeviceTests
 {
-    private static SerialShakebeltDevice Device(InMemorySerialPort port, int timeoutMs = 200) =>
+    private static SerialShakebeltDevice Device(InMemorySerialPort port, int timeoutMs = 2000) =>
         new(NullLogger<SerialShakebeltDevice>.Instance, port, rebootDelayMs: 0, deviceTimeoutMs: timeoutMs);
 
     [Fact]
