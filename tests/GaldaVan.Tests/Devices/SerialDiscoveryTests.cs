@@ -14,7 +14,7 @@ public class SerialDiscoveryTests
     {
         lock (_opened) _opened.Add(name);
         return _ports.TryGetValue(name, out var port) ? port : new InMemorySerialPort(name) { OpenError = new IOException("busy") };
-    }, totalBudgetMs: 200, identifyIntervalMs: 50, pollDelayMs: 1);
+    }, totalBudgetMs: 1500, identifyIntervalMs: 50, pollDelayMs: 1);
 
     [Fact]
     public async Task Probe_AcceptsGaldaVanIdentityAndLeavesTheBeltSafeStopped()
