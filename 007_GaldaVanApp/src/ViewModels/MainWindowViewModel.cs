@@ -146,35 +146,22 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     }
 
     [RelayCommand]
-    private async Task StartAsync()
+    private Task StartAsync() => TransitionAsync(_runtime.StartAsync, "Starting");
+
+    [RelayCommand]
+    private Task StopAsync() => TransitionAsync(_runtime.StopAsync, "Stopping");
+
+    private async Task TransitionAsync(Func<CancellationToken, Task> transition, string verb)
     {
         IsTransitioning = true;
         try
         {
-            await _runtime.StartAsync(CancellationToken.None);
+            await transition(CancellationToken.None);
         }
         catch (Exception ex)
         {
             // The runtime reports the failure through the app state as well.
-            _logger.LogError(ex, "Starting the feedback runtime failed");
-        }
-        finally
-        {
-            IsTransitioning = false;
-        }
-    }
-
-    [RelayCommand]
-    private async Task StopAsync()
-    {
-        IsTransitioning = true;
-        try
-        {
-            await _runtime.StopAsync(CancellationToken.None);
-        }
-        catch (Exception ex)
-        {
-            _logger.LogError(ex, "Stopping the feedback runtime failed");
+            _logger.LogError(ex, "{Verb} the feedback runtime failed", verb);
         }
         finally
         {

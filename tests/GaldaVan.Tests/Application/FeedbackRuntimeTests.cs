@@ -13,6 +13,7 @@ using GaldaVan.Core.Presets;
 using GaldaVan.Core.Settings;
 using GaldaVan.Core.State;
 using GaldaVan.Core.Telemetry;
+using GaldaVan.Tests.Updates;
 
 namespace GaldaVan.Tests.Application;
 
@@ -207,7 +208,7 @@ public class FeedbackRuntimeTests
             var presets = new ActivePresetService(new PresetRepository(preset), NullLogger<ActivePresetService>.Instance);
             presets.LoadAsync(default).GetAwaiter().GetResult();
             var engine = new EffectsEngine([new GearChangeKickEffect(), new BrakeMotorEffect()], () => presets.Current!);
-            Runtime = new FeedbackRuntimeService(engine, () => Game, () => Belt, State, presets, new SettingsStore(),
+            Runtime = new FeedbackRuntimeService(engine, () => Game, () => Belt, State, presets, new FakeSettingsStore(),
                 NullLogger<FeedbackRuntimeService>.Instance, Gate, () => CriticalPending);
         }
 
@@ -292,20 +293,5 @@ public class FeedbackRuntimeTests
         public Task DeleteCustomPresetAsync(string presetId, CancellationToken cancellationToken = default) => throw new NotSupportedException();
         public Task SetActivePresetAsync(string presetId, CancellationToken cancellationToken = default) => Task.CompletedTask;
         public bool IsBuiltInId(string presetId) => false;
-    }
-
-    private sealed class SettingsStore : ISettingsStore
-    {
-        public AppSettings Current { get; private set; } = new();
-        public event EventHandler<AppSettings>? SettingsChanged;
-        public Task<AppSettings> LoadAsync(CancellationToken cancellationToken) => Task.FromResult(Current);
-        public Task SaveAsync(AppSettings settings, CancellationToken cancellationToken) => Task.CompletedTask;
-
-        public Task UpdateAsync(Func<AppSettings, AppSettings> mutate, CancellationToken cancellationToken = default)
-        {
-            Current = mutate(Current);
-            SettingsChanged?.Invoke(this, Current);
-            return Task.CompletedTask;
-        }
     }
 }
