@@ -59,10 +59,11 @@ public sealed class BrakeMotorEffect : IEffectProcessor
     private ShakebeltCommand? Decay(BrakeMotorSettings settings, DateTimeOffset now)
     {
         // Once the value settles under 0.001 it snaps to zero, and no command is sent until
-        // braking resumes.
+        // braking resumes. The sample time still moves on, so that attack starts from this frame.
         if (_smoothed <= 0.001)
         {
             _smoothed = 0;
+            _lastSample = now;
             return null;
         }
 

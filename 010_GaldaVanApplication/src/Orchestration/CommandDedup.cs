@@ -16,9 +16,8 @@ internal static class CommandDedup
         if (last.Type != current.Type) return false;
         return current.Type switch
         {
-            ShakebeltCommandType.SetIntensity =>
+            ShakebeltCommandType.SetIntensity or ShakebeltCommandType.ChannelSpeeds =>
                 RoundPct(last.Intensity) == RoundPct(current.Intensity),
-            ShakebeltCommandType.ChannelSpeeds => true,
             ShakebeltCommandType.Stop => true,
             _ => false
         };

@@ -53,6 +53,23 @@ public class EffectsRulesTests
         Assert.Equal(0, ReleaseAt(BrakeReleaseCurve.Linear, 200));
     }
 
+    [Fact]
+    public void BrakeMotor_AfterIdlingAtZero_SmoothsTheNextAttackFromTheLastFrame()
+    {
+        var preset = new PresetDefinition
+        {
+            Effects = new EffectsSettings { BrakeMotor = new BrakeMotorSettings { SmoothingMs = 100, ReleaseCurve = BrakeReleaseCurve.Instant, Curve = 1 } },
+        };
+        var brake = new BrakeMotorEffect();
+        ShakebeltCommand? At(double g, int ms) => brake.Process(Frame(g), null, preset, T0.AddMilliseconds(ms));
+
+        At(1.4, 0);
+        Assert.Equal(0.2, At(1.4, 20)!.Intensity, 9);
+        Assert.Equal(0, At(0, 40)!.Intensity);
+        Assert.Null(At(0, 5000));
+        Assert.Equal(0.2, At(1.4, 5020)!.Intensity, 9);
+    }
+
     [Theory]
     [InlineData(BrakeReleaseCurve.Linear, 0.5)]
     [InlineData(BrakeReleaseCurve.EaseIn, 0.875)]
