@@ -326,10 +326,10 @@ public sealed class Rf2SharedMemoryReader : IDisposable
             // counts the 12-byte header.
             acc.ReadArray(0, buf, 0, buf.Length);
 
-            // Only End is read again. The copy is accepted when End still equals the version seen
-            // before the copy; otherwise it is retried, up to five attempts, and then the read
-            // fails.
-            if (v1 != acc.ReadUInt32(End))
+            // Both counters are read again. The writer moves Begin first, so the copy is accepted
+            // only when Begin and End still equal the version seen before the copy; otherwise it is
+            // retried, up to five attempts, and then the read fails.
+            if (v1 != acc.ReadUInt32(Begin) || v1 != acc.ReadUInt32(End))
                 continue; // version advanced during the copy
 
             return true;
