@@ -113,8 +113,8 @@ public sealed class VelopackUpdateService : IUpdateService
                 _pending = info;
                 IsUpdateReady = false;
                 var target = info.TargetFullRelease?.Version?.ToString();
-                // EvaluateFirmwareAsync catches everything, so a firmware lookup problem never
-                // turns an available update into Failed.
+                // EvaluateFirmwareAsync catches everything but cancellation, so a firmware lookup
+                // problem never turns an available update into Failed.
                 var (firmwareBearing, version) = await EvaluateFirmwareAsync(info, cancellationToken).ConfigureAwait(false);
                 return Publish(new UpdateCheckResult(
                     UpdateAvailability.UpdateAvailable, CurrentVersion, target, null, firmwareBearing, version));
@@ -248,7 +248,7 @@ public sealed class VelopackUpdateService : IUpdateService
             // latest published release.
             return (version > latest, version.ToString());
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
             // Marker-but-unverifiable ⇒ treat as firmware-bearing (never shape the flag downward).
             _logger.LogWarning(ex, "Firmware marker evaluation failed; treating update as firmware-bearing (fail-safe)");
