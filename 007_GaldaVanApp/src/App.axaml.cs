@@ -147,7 +147,8 @@ public class App : Avalonia.Application
     private void RequestShutdown(IClassicDesktopStyleApplicationLifetime? desktop)
     {
         _shuttingDown = true;
-        desktop?.Shutdown();
+        // TryShutdown raises ShutdownRequested, which stops the runtime; Shutdown would skip it.
+        desktop?.TryShutdown();
     }
 
     private void ApplyTheme(string theme)

@@ -169,8 +169,8 @@ public sealed class BrakeReleaseCurve : CurveField
                     if (label != null)
                     {
                         // Centred on the marker line, then clamped to keep the label within the
-                        // plot's width.
-                        double lx = Math.Clamp(x - label.Width / 2.0, plot.X, plot.Right - label.Width);
+                        // plot's width; a label wider than the plot starts at its left edge.
+                        double lx = Math.Clamp(x - label.Width / 2.0, plot.X, Math.Max(plot.X, plot.Right - label.Width));
                         context.DrawText(label, new Point(lx, plot.Y - 0.5));
                     }
                 }

@@ -186,8 +186,9 @@ public sealed class BrakeResponseCurve : CurveField
         {
             return;
         }
-        // Keeps the label inside the control when the tick is near either side.
-        var left = Math.Clamp(x - label.Width / 2.0, 0.0, Bounds.Width - label.Width);
+        // Keeps the label inside the control when the tick is near either side; a label wider
+        // than the control starts at its left edge.
+        var left = Math.Clamp(x - label.Width / 2.0, 0.0, Math.Max(0.0, Bounds.Width - label.Width));
         // Places the label three pixels below the plot, inside the 17 px bottom inset.
         context.DrawText(label, new Point(left, baseline + 3));
     }
@@ -215,8 +216,8 @@ public sealed class BrakeResponseCurve : CurveField
         if (label is not null)
         {
             // The label sits just above its guide and is pulled back inside the plot when the
-            // guide is near the top or bottom.
-            var top = Math.Clamp(y - label.Height - 1, plot.Y, plot.Bottom - label.Height);
+            // guide is near the top or bottom; a label taller than the plot starts at its top.
+            var top = Math.Clamp(y - label.Height - 1, plot.Y, Math.Max(plot.Y, plot.Bottom - label.Height));
             context.DrawText(label, new Point(plot.Right - label.Width - 2, top));
         }
     }

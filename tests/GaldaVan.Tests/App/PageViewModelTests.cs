@@ -1,4 +1,8 @@
 using System.IO.Compression;
+using Avalonia;
+using Avalonia.Media;
+using Avalonia.Media.Imaging;
+using GaldaVan.App.Controls;
 using GaldaVan.App.ViewModels;
 using GaldaVan.App.ViewModels.Pages;
 using GaldaVan.Core.Games;
@@ -96,6 +100,25 @@ public class PageViewModelTests
     });
 
     [Fact]
+    public Task Effects_CurvesDraw_WhenThePlotIsSmallerThanALabel() => AppRig.OnUiThread(() =>
+    {
+        CurveField[] curves =
+        [
+            new BrakeReleaseCurve { ReleaseCurve = GaldaVan.Core.Presets.BrakeReleaseCurve.Exponential, Width = 40, Height = 100 },
+            new BrakeResponseCurve { Width = 300, Height = 30 },
+        ];
+        foreach (var curve in curves)
+        {
+            curve.LabelBrush = curve.GuideBrush = curve.GridBrush = Brushes.Gray;
+            curve.Measure(Size.Infinity);
+            curve.Arrange(new Rect(curve.DesiredSize));
+            using var bitmap = new RenderTargetBitmap(new PixelSize(300, 100));
+            bitmap.Render(curve);
+        }
+        return Task.CompletedTask;
+    });
+
+    [Fact]
     public Task Settings_LanguageChoice_IsSaved_AndEveryOpenViewModelSwitchesItsTexts() => AppRig.Run(async rig =>
     {
         using var main = rig.Get<MainWindowViewModel>();
@@ -114,6 +137,12 @@ public class PageViewModelTests
     public Task Settings_Save_StoresTheValues() => AppRig.Run(async rig =>
     {
         using var settings = rig.Get<SettingsViewModel>();
+        // An edit made while a save awaits the store write is saved too.
+        var saving = settings.SaveAsync();
+        settings.CloseToTray = true;
+        await saving;
+        await AppRig.Until(() => File.ReadAllText(rig.Paths.SettingsFile).Contains("\"closeToTray\": true"));
+
         settings.UdpPort = 20800;
         settings.MinimizeToTray = true;
         settings.SelectThemeCommand.Execute("light");

@@ -217,7 +217,10 @@ public sealed partial class EffectsViewModel : ViewModelBase
                 _isInitializing = false;
             }
         }
-        catch { }
+        catch
+        {
+            SetStatus(L["presets.loadError"], error: true);
+        }
     }
 
     private void SyncProfileSelection()

@@ -27,6 +27,7 @@ public sealed partial class SettingsViewModel : ViewModelBase
     private readonly DispatcherTimer _statusTimer;
     private bool _isInitializing;
     private bool _isSaving;
+    private bool _saveAgain;
 
     public GameSettingsViewModel? Game { get; }
 
@@ -144,8 +145,9 @@ public sealed partial class SettingsViewModel : ViewModelBase
 
     private void InitializeOptions()
     {
-        // Restores the caller's value instead of clearing it, so a rebuild during SaveAsync or
-        // LoadFromSettings does not re-enable auto-save early.
+        // Restores the caller's value instead of clearing it, so a rebuild during LoadFromSettings
+        // or ResetAsync does not re-enable auto-save early. A rebuild during SaveAsync is muted
+        // here too, so it starts no new save.
         var previous = _isInitializing;
         _isInitializing = true;
         try
@@ -247,17 +249,15 @@ public sealed partial class SettingsViewModel : ViewModelBase
     [RelayCommand]
     public async Task SaveAsync()
     {
-        // A save requested while another is running is dropped, not queued.
+        // A save requested while another is running runs once that one ends, so an edit made
+        // during the save is stored too.
         if (_isSaving)
         {
+            _saveAgain = true;
             return;
         }
 
         _isSaving = true;
-        // Keeps property changes made during the save from scheduling another one. LoadAsync below
-        // can rebuild the options and reassign the selections, which would otherwise start a new
-        // save 300 ms later.
-        _isInitializing = true;
         try
         {
             try
@@ -295,12 +295,18 @@ public sealed partial class SettingsViewModel : ViewModelBase
         catch (Exception ex)
         {
             _logger.LogError(ex, "Failed to save settings");
+            // A success timer still running would clear this error.
+            _statusTimer.Stop();
             SetStatus(L["common.saveError"], error: true);
         }
         finally
         {
-            _isInitializing = false;
             _isSaving = false;
+            if (_saveAgain)
+            {
+                _saveAgain = false;
+                _ = SaveAsync();
+            }
         }
     }
 

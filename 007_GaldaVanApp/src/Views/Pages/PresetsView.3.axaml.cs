@@ -371,7 +371,7 @@ public partial class PresetsView : UserControl
         promptText.Bind(Run.TextProperty, PageBinding("L[presets.deleteConfirm]"));
         prompt.Inlines!.Add(promptText);
         prompt.Inlines.Add(" ");
-        prompt.Inlines.Add(new Run { Text = " “" });
+        prompt.Inlines.Add(new Run { Text = "“" });
         var presetName = new Run { FontWeight = FontWeight.SemiBold };
         presetName.Bind(Run.TextProperty, ItemBinding("DisplayName"));
         prompt.Inlines.Add(presetName);
