@@ -137,12 +137,6 @@ public class PageViewModelTests
     public Task Settings_Save_StoresTheValues() => AppRig.Run(async rig =>
     {
         using var settings = rig.Get<SettingsViewModel>();
-        // An edit made while a save awaits the store write is saved too.
-        var saving = settings.SaveAsync();
-        settings.CloseToTray = true;
-        await saving;
-        await AppRig.Until(() => File.ReadAllText(rig.Paths.SettingsFile).Contains("\"closeToTray\": true"));
-
         settings.UdpPort = 20800;
         settings.MinimizeToTray = true;
         settings.SelectThemeCommand.Execute("light");
@@ -153,6 +147,16 @@ public class PageViewModelTests
         Assert.Contains("\"udpPort\": 20800", file);
         Assert.Contains("\"minimizeToTray\": true", file);
         Assert.Contains("\"theme\": \"light\"", file);
+    });
+
+    [Fact]
+    public Task Settings_AnEditMadeWhileASaveAwaitsTheStore_IsSavedToo() => AppRig.Run(async rig =>
+    {
+        using var settings = rig.Get<SettingsViewModel>();
+        var saving = settings.SaveAsync();
+        settings.CloseToTray = true;
+        await saving;
+        await AppRig.Until(() => File.ReadAllText(rig.Paths.SettingsFile).Contains("\"closeToTray\": true"));
     });
 
     [Fact]
